@@ -1,0 +1,32 @@
+/* Stand-in for the flat Windows API over Linux (stubs/win32): shared types and the handle table.
+   Each .c file beside this one answers one group of functions; all build into libwin32.so. */
+#ifndef WIN32_STUB_H
+#define WIN32_STUB_H
+#include <stdint.h>
+#include <errno.h>
+
+typedef void *HANDLE;
+typedef int BOOL;
+typedef uint32_t DWORD;
+typedef uint16_t WCHAR;
+#define TRUE 1
+#define FALSE 0
+#define EXPORT __attribute__((visibility("default")))
+#define INVALID_HANDLE ((HANDLE)(intptr_t)-1)
+
+/* Mono reads errno as the Windows error code for Marshal.GetLastWin32Error (SetLastError=true). */
+static inline void win_error(DWORD code) { errno = (int)code; }
+
+/* Kinds of object a stand-in handle can hold. */
+enum { H_JOB = 1, H_PROCESS, H_THREAD, H_FILE, H_FIND, H_OTHER };
+
+/* Registers obj under a new handle; on CloseHandle the table calls close(obj) once. */
+HANDLE handle_new(int kind, void *obj, void (*close)(void *obj));
+/* The object of a live handle of that kind, or NULL. */
+void *handle_get(HANDLE handle, int kind);
+/* Removes the handle and runs its close function; FALSE for an unknown handle. */
+BOOL handle_close(HANDLE handle);
+
+/* UTF-16 (Windows) to a malloc'd UTF-8 string; NULL stays NULL. */
+char *utf8_from_wide(const WCHAR *text);
+#endif
