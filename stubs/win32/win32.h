@@ -29,4 +29,9 @@ BOOL handle_close(HANDLE handle);
 
 /* UTF-16 (Windows) to a malloc'd UTF-8 string; NULL stays NULL. */
 char *utf8_from_wide(const WCHAR *text);
+
+/* A Windows path as a Linux path (malloc'd): "X:\a\b" and "\\?\X:\a\b" become "<folder>/a/b", where the
+   folder is the setting WIN32_DRIVE_X (an environment variable per drive letter); any other path keeps its
+   text with '\' turned into '/'. NULL, with the error set to 3 (path not found), for an unmapped drive. */
+char *linux_path(const WCHAR *path);
 #endif
