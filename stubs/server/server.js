@@ -281,7 +281,7 @@ async function hostSend(b) {
     wsSend(c, 1, Buffer.from(JSON.stringify(message)));
   });
   delete host.pending[message.id];
-  if (!reply) throw new HttpError(504, JSON.stringify({ error: 'no reply', sent: message, progress }));
+  if (!reply) throw new HttpError(504, JSON.stringify({ error: 'no reply', id: message.id, progress }));
   return { sent: message, progress, reply };
 }
 
@@ -335,13 +335,15 @@ async function route(req, res, tls) {
   fail(404, 'no such endpoint');
 }
 
+function persist(req) { if (!req.url.startsWith('/admin/') || req.method !== 'GET') save(); }
 function serve(tls) {
   return async (req, res) => {
     try {
       const out = await route(req, res, tls);
-      if (!req.url.startsWith('/admin/') || req.method !== 'GET') save();
+      persist(req);
       if (out && out.raw) send(res, 200, out.raw, out.headers); else send(res, 200, out);
     } catch (e) {
+      persist(req);
       if (!(e instanceof HttpError)) { console.error(e); e = new HttpError(500, 'internal error: ' + e.message); }
       send(res, e.status, e.message.startsWith('{') ? JSON.parse(e.message) : { error: e.message }, e.headers);
     }
@@ -412,7 +414,7 @@ function start() {
   setup(); load();
   const plain = http.createServer(serve(false));
   const secure = https.createServer({ key: fs.readFileSync(file('tls', 'key.pem')), cert: fs.readFileSync(file('tls', 'cert.pem')) }, serve(true));
-  for (const s of [plain, secure]) { s.on('upgrade', wsUpgrade); s.requestTimeout = 0; s.keepAliveTimeout = 30000; }
+  for (const s of [plain, secure]) { s.on('upgrade', wsUpgrade); s.requestTimeout = 0; s.keepAliveTimeout = 120000; }   // longer than Mono's idle reuse (ServicePoint.MaxIdleTime 100 s)
   plain.listen(PORT, '127.0.0.1', () => secure.listen(TLS_PORT, '127.0.0.1', () => console.log('stand-in server: http://127.0.0.1:' + PORT + ' https://127.0.0.1:' + TLS_PORT + ' data ' + DATA)));
 }
 
