@@ -382,7 +382,7 @@ function publish(b) {
   const installer = fs.readFileSync(b.installer), digest = sha(installer), base = String(b.base_url || 'https://127.0.0.1').replace(/\/+$/, '');
   fs.writeFileSync(file('installers', digest + '.exe'), installer);
   const spki = crypto.createPublicKey(fs.readFileSync(file('update-key.pem'))).export({ type: 'spki', format: 'der' });
-  const release = { purpose: b.purpose || 'grabo-unified-desktop-update', profile: b.profile || 'attached', version: String(b.version), url: base + '/host/installer/' + digest + '.exe', size: installer.length, sha256: digest, publisher_sha256: b.publisher_sha256 || sha(spki) };
+  const release = { purpose: b.purpose || 'ixvonia-unified-desktop-update', profile: b.profile || 'attached', version: String(b.version), url: base + '/host/installer/' + digest + '.exe', size: installer.length, sha256: digest, publisher_sha256: b.publisher_sha256 || sha(spki) };
   if (b.expires_in) release.expires_at = Math.floor(Date.now() / 1000) + +b.expires_in;
   const payload = Buffer.from(JSON.stringify(release)), signature = crypto.sign('sha256', payload, fs.readFileSync(file('update-key.pem')));
   if (b.tamper) payload[payload.indexOf('"version":"') + 11] ^= 1;   // flips a digit of the version after signing
