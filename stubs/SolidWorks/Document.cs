@@ -6,7 +6,7 @@
 //   feature <type> <name> [suppressed] [ice] [error <code>] [warning]
 //   sketch <name> [3d] [suppressed] [error <code>] [warning]     a ProfileFeature (3DProfileFeature)
 //     line <x1> <y1> <x2> <y2> [construction]                    segments, in sketch coordinates
-//     arc <cx> <cy> <sx> <sy> <ex> <ey> [cw] [construction]      counterclockwise from start to end
+//     arc <cx> <cy> <sx> <sy> <ex> <ey> [construction]           counterclockwise from start to end
 //     circle <cx> <cy> <r> [construction]
 //   component <name> <file> [config <configuration>] [suppressed] [hidden]   assembly: a Reference feature
 // A feature or sketch indented under a feature is its subfeature (a MateGroup holds Mate... features).

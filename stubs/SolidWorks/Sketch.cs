@@ -22,7 +22,7 @@ namespace SolidWorks.StandIn {
         var start = new SketchPoint(center.X + radius, center.Y);
         segment = new Arc { Center = center, Start = start, End = start, Circle = true };
       } else segment = new Arc { Center = new SketchPoint(entry.Number(1), entry.Number(2)), Start = new SketchPoint(entry.Number(3), entry.Number(4)),
-        End = new SketchPoint(entry.Number(5), entry.Number(6)), Clockwise = entry.Has("cw") };
+        End = new SketchPoint(entry.Number(5), entry.Number(6)) };
       segment.Sketch = this; segment.Number = All.Count + 1; segment.Construction = entry.Has("construction");
       All.Add(segment);
     }
@@ -97,16 +97,16 @@ namespace SolidWorks.StandIn {
 
   sealed class Arc : Segment, ISketchArc {
     internal SketchPoint Center;
-    internal bool Circle, Clockwise;
+    internal bool Circle;
     public int IsCircle() { return Circle ? 1 : 0; }
     public object GetCenterPoint2() { return new SketchPoint(Center.X, Center.Y); }
     public double GetRadius() { return Math.Sqrt((Start.X - Center.X) * (Start.X - Center.X) + (Start.Y - Center.Y) * (Start.Y - Center.Y)); }
-    /// <summary>Radius times the swept angle, counterclockwise from start to end unless clockwise.</summary>
+    /// <summary>Radius times the angle swept counterclockwise from start to end.</summary>
     public override double GetLength() {
       if (Circle) return 2 * Math.PI * GetRadius();
       double sweep = Math.Atan2(End.Y - Center.Y, End.X - Center.X) - Math.Atan2(Start.Y - Center.Y, Start.X - Center.X);
       if (sweep <= 0) sweep += 2 * Math.PI;
-      return GetRadius() * (Clockwise ? 2 * Math.PI - sweep : sweep);
+      return GetRadius() * sweep;
     }
   }
 }
