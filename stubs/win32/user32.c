@@ -64,7 +64,21 @@ static void unlock_table(void)
     pthread_mutex_unlock(&table_lock);
 }
 
-static int alive(int32_t pid) { return pid > 0 && (kill(pid, 0) == 0 || errno == EPERM); }
+/* A process that has ended but is not yet reaped (a zombie) counts as gone. */
+static int alive(int32_t pid)
+{
+    char path[64], text[512], *end;
+    FILE *stat;
+    size_t n;
+    if (pid <= 0 || (kill(pid, 0) != 0 && errno != EPERM)) return 0;
+    snprintf(path, sizeof path, "/proc/%d/stat", (int)pid);
+    if (!(stat = fopen(path, "r"))) return 1;
+    n = fread(text, 1, sizeof text - 1, stat);
+    fclose(stat);
+    text[n] = 0;
+    end = strrchr(text, ')');
+    return !(end && end[1] == ' ' && end[2] == 'Z');
+}
 
 static Window *find(HANDLE handle)
 {
