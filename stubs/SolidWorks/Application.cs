@@ -15,7 +15,6 @@ using SolidWorks.Interop.sldworks;
 namespace SolidWorks.StandIn {
   public sealed class StandInApplication : ISldWorks {
     delegate bool EnumProc(IntPtr window, IntPtr param);
-    [DllImport("user32.dll")] static extern bool IsWindowVisible(IntPtr window);
     [DllImport("user32.dll")] static extern bool ShowWindow(IntPtr window, int command);
     [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc callback, IntPtr param);
     [DllImport("user32.dll")] static extern bool EnumChildWindows(IntPtr parent, EnumProc callback, IntPtr param);
@@ -63,10 +62,7 @@ namespace SolidWorks.StandIn {
     }
 
     public object ActiveDoc { get { Live(); return active; } }
-    public bool Visible {
-      get { Live(); return IsWindowVisible(frame.Handle); }
-      set { Live(); ShowWindow(frame.Handle, value ? 8 /*SW_SHOWNA*/ : 0 /*SW_HIDE*/); }
-    }
+    public bool Visible { set { Live(); ShowWindow(frame.Handle, value ? 8 /*SW_SHOWNA*/ : 0 /*SW_HIDE*/); } }
     public object GetDocuments() { Live(); return documents.ToArray<object>(); }
     public string GetCurrentWorkingDirectory() { Live(); return workingDirectory; }
     public bool SetCurrentWorkingDirectory(string directory) {

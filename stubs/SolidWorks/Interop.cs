@@ -8,7 +8,7 @@ using System;
 namespace SolidWorks.Interop.sldworks {
   public interface ISldWorks {
     object ActiveDoc { get; }
-    bool Visible { get; set; }
+    bool Visible { set; }
     object GetDocuments();
     string GetCurrentWorkingDirectory();
     bool SetCurrentWorkingDirectory(string directory);
@@ -58,12 +58,12 @@ namespace SolidWorks.Interop.sldworks {
   }
 
   public interface PackAndGo {
-    bool IncludeDrawings { get; set; }
-    bool IncludeSimulationResults { get; set; }
-    bool IncludeSuppressed { get; set; }
-    bool IncludeToolboxComponents { get; set; }
-    bool FlattenToSingleFolder { get; set; }
-    string AddSuffix { get; set; }
+    bool IncludeDrawings { set; }
+    bool IncludeSimulationResults { set; }
+    bool IncludeSuppressed { set; }
+    bool IncludeToolboxComponents { set; }
+    bool FlattenToSingleFolder { set; }
+    string AddSuffix { set; }
     bool GetDocumentNames(out object names);
     bool SetSaveToName(bool saveToOneFolder, string folder);
     bool GetDocumentSaveToNames(out object saveToNames, out object statuses);
