@@ -26,7 +26,6 @@ namespace SolidWorks.StandIn {
   sealed class Entry {
     public int Indent, Line;
     public string[] Tokens;
-    public string Text;
     public string Flag(string name) { int i = Array.IndexOf(Tokens, name, 1); return i < 0 ? null : i + 1 < Tokens.Length ? Tokens[i + 1] : ""; }
     public bool Has(string name) { return Array.IndexOf(Tokens, name, 1) >= 0; }
     public double Number(int index) {
@@ -45,7 +44,7 @@ namespace SolidWorks.StandIn {
         string text = lines[i];
         var tokens = Tokens(text);
         if (tokens.Count == 0) continue;
-        entries.Add(new Entry { Indent = text.Length - text.TrimStart().Length, Line = i + 1, Tokens = tokens.ToArray(), Text = text });
+        entries.Add(new Entry { Indent = text.Length - text.TrimStart().Length, Line = i + 1, Tokens = tokens.ToArray() });
       }
       return entries;
     }
@@ -399,9 +398,8 @@ namespace SolidWorks.StandIn {
         string source = names[i], target = targets[source];
         if (folder == null || System.IO.File.Exists(target) || !System.IO.File.Exists(source)) { statuses[i] = 1; continue; }
         try {
-          var components = Format.Read(source).Where(e => e.Tokens[0] == "component" && e.Tokens.Length > 2).ToDictionary(e => e.Line);
           string[] lines = System.IO.File.ReadAllLines(source);
-          foreach (Entry entry in components.Values) {
+          foreach (Entry entry in Format.Read(source).Where(e => e.Tokens[0] == "component" && e.Tokens.Length > 2)) {
             string referenced;
             if (!targets.TryGetValue(Format.Resolve(source, entry.Tokens[2]), out referenced)) continue;
             entry.Tokens[2] = Path.GetFileName(referenced);
