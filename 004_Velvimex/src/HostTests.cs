@@ -990,12 +990,6 @@ class HostTests
     }
     public static int Run()
     {
-        InstallerReadiness();
-        TrayStatus();
-        InitialWindowVisibility();
-        BridgeRetryThrottle();
-        BuilderAccountLinkTests.Run();
-        StatusWindowOwnership();
         // The temporary folder is removed in the finally block through the extended-length prefix.
         // The deep fixture below exceeds the classic path length limit.
         string temporary = Path.Combine(Path.GetTempPath(), "VelvonoHostTest-" + Guid.NewGuid());
@@ -1003,6 +997,12 @@ class HostTests
         Directory.CreateDirectory(temporary);
         try
         {
+            InstallerReadiness();
+            TrayStatus();
+            InitialWindowVisibility();
+            BridgeRetryThrottle();
+            BuilderAccountLinkTests.Run();
+            StatusWindowOwnership();
             IndependentConnectionWorkers();
             ProcessTelemetryCadence();
             ConnectionPresentation();

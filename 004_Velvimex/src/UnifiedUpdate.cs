@@ -59,7 +59,7 @@ internal sealed class UnifiedUpdate : System.IDisposable
         // The version must be exactly three numeric parts and strictly newer than the installed
         // one, so equal or older releases (downgrades) are rejected. For example 1.4.0 against
         // 1.3.9 passes, 1.3.9 against 1.3.9 fails.
-        if (String(release, "purpose") != "grabo-unified-desktop-update" || String(release, "profile") != expectedProfile || !System.Text.RegularExpressions.Regex.IsMatch(String(release, "version"), @"^[0-9]+\.[0-9]+\.[0-9]+$") || new System.Version(String(release, "version")) <= new System.Version(current)) throw new System.IO.IOException("Update profile or version is invalid");
+        if (String(release, "purpose") != "ixvonia-unified-desktop-update" || String(release, "profile") != expectedProfile || !System.Text.RegularExpressions.Regex.IsMatch(String(release, "version"), @"^[0-9]+\.[0-9]+\.[0-9]+$") || new System.Version(String(release, "version")) <= new System.Version(current)) throw new System.IO.IOException("Update profile or version is invalid");
         var expected = new System.Uri(origin); var requested = new System.Uri(String(release, "url"));
         // The configured origin must be a plain https root with default port and no user info,
         // query or fragment, and the release URL must be https on that same scheme, host and port
@@ -181,7 +181,7 @@ internal sealed class UnifiedUpdate : System.IDisposable
         string launcher = BuilderWorker.VerifyFile(String(settings, "root"), String(settings, "launcher"), String(settings, "launcher_sha256"));
         // Besides the hash check, the launcher must carry this exact file name, compared ignoring
         // case.
-        if (!string.Equals(System.IO.Path.GetFileName(launcher), "GRABO-Builder-Background.exe", System.StringComparison.OrdinalIgnoreCase)) throw new System.IO.IOException("The background update launcher is invalid");
+        if (!string.Equals(System.IO.Path.GetFileName(launcher), "IXVONIA-Builder-Background.exe", System.StringComparison.OrdinalIgnoreCase)) throw new System.IO.IOException("The background update launcher is invalid");
         var info = new System.Diagnostics.ProcessStartInfo(launcher, "--update " + Quote(script) + " " + Quote(request) + " " + Quote(name)) { WorkingDirectory = data, UseShellExecute = false, CreateNoWindow = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden };
         return info;
     }
@@ -190,7 +190,7 @@ internal sealed class UnifiedUpdate : System.IDisposable
         // The task name includes the first 16 hex characters of the SHA-256 of the user's SID,
         // keeping tasks of different users on one machine apart.
         string user = System.Security.Principal.WindowsIdentity.GetCurrent().User.Value, profile; using (System.Security.Cryptography.SHA256 digest = System.Security.Cryptography.SHA256.Create()) profile = Hex(digest.ComputeHash(System.Text.Encoding.UTF8.GetBytes(user))).Substring(0, 16);
-        string task = @"GRABO Desktop Update " + profile + "-" + operation;
+        string task = @"IXVONIA Desktop Update " + profile + "-" + operation;
         var action = ScheduleAction(config, script, request, task, data);
         var created = new System.Collections.Generic.List<object>();
         try
@@ -200,7 +200,7 @@ internal sealed class UnifiedUpdate : System.IDisposable
             object definition = Call(service, "NewTask", 0); created.Add(definition);
             object registration = Get(definition, "RegistrationInfo"), principal = Get(definition, "Principal"), settings = Get(definition, "Settings"); created.Add(registration); created.Add(principal); created.Add(settings);
             // Runs as the current user with the interactive logon type and least privilege.
-            Put(registration, "Description", "GRABO Builder signed update"); Put(principal, "UserId", System.Security.Principal.WindowsIdentity.GetCurrent().Name); Put(principal, "LogonType", 3); Put(principal, "RunLevel", 0);
+            Put(registration, "Description", "IXVONIA Builder signed update"); Put(principal, "UserId", System.Security.Principal.WindowsIdentity.GetCurrent().Name); Put(principal, "LogonType", 3); Put(principal, "RunLevel", 0);
             // The run is limited to 30 minutes, is not blocked by battery power, and a new start
             // is ignored while one is running.
             Put(settings, "ExecutionTimeLimit", "PT30M"); Put(settings, "DisallowStartIfOnBatteries", false); Put(settings, "StopIfGoingOnBatteries", false); Put(settings, "MultipleInstances", 2);
