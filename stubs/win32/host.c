@@ -1,5 +1,6 @@
 /* Stand-in (stubs/win32): the flat Windows functions of the desktop host (RenlaVan.exe) over Linux.
-   kernel32: CreateSymbolicLinkW, GetFileAttributesW, GetShortPathNameW, GetLongPathNameW, CreateFileW.
+   kernel32: CreateSymbolicLinkW, GetFileAttributesW, GetShortPathNameW, GetLongPathNameW, CreateFileW,
+   SetErrorMode.
    user32: SetProcessDpiAwarenessContext, SetProcessDPIAware, DestroyIcon (+ IsWindowVisible and
    ShowWindow, shared with user32.c). Paths go through linux_path(), so "X:\..." names the folder of
    WIN32_DRIVE_X. */
@@ -93,6 +94,12 @@ EXPORT HANDLE CreateFileW(const WCHAR *path, DWORD access_mode, DWORD share, voi
     if (S_ISDIR(info.st_mode) && !(flags & 0x02000000)) { win_error(5); return INVALID_HANDLE; }
     return (HANDLE)__atomic_add_fetch(&next, 4, __ATOMIC_SEQ_CST);
 }
+
+/* Linux shows no critical-error or fault dialogs; the mode is kept so the previous one is returned.
+   // shared: also needed by the launcher and the bridge (Velvimex.QuietRuntime) */
+static DWORD error_mode;
+
+EXPORT DWORD SetErrorMode(DWORD mode) { return __atomic_exchange_n(&error_mode, mode, __ATOMIC_SEQ_CST); }
 
 /* DPI awareness is set once per process; X11 has no per-process scaling, so it is only recorded. */
 static int dpi_awareness;
