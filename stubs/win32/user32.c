@@ -222,7 +222,7 @@ static BOOL query(HANDLE window, int what)
 }
 
 EXPORT BOOL IsWindow(HANDLE window) { return query(window, 0); }
-EXPORT BOOL IsWindowVisible(HANDLE window) { return query(window, 1); }
+EXPORT BOOL IsWindowVisible(HANDLE window) { return IsWindow(window) ? query(window, 1) : x11_window_visible && x11_window_visible(window); }
 EXPORT BOOL IsIconic(HANDLE window) { return query(window, 2); }
 
 EXPORT BOOL ShowWindow(HANDLE window, int command)
@@ -231,8 +231,8 @@ EXPORT BOOL ShowWindow(HANDLE window, int command)
     Window *w = t ? find(window) : NULL;
     BOOL was = w ? show(w, command) : FALSE;
     if (t) unlock_table();
-    if (!w) win_error(1400);
-    return was;
+    if (w || !x11_show_window) { if (!w) win_error(1400); return was; }
+    return x11_show_window(window, command); /* a window of Mono's X11 driver */
 }
 
 /* Posted on Windows; done at once here. Nonzero when the window exists. */

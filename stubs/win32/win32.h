@@ -34,4 +34,9 @@ char *utf8_from_wide(const WCHAR *text);
    folder is the setting WIN32_DRIVE_X (an environment variable per drive letter); any other path keeps its
    text with '\' turned into '/'. NULL, with the error set to 3 (path not found), for an unmapped drive. */
 char *linux_path(const WCHAR *path);
+
+/* Visibility and show of a window of Mono's X11 driver (an X window id), in host.c; weak, so that the
+   stand-in CAD process can link user32.c alone. */
+__attribute__((weak)) BOOL x11_window_visible(HANDLE window);
+__attribute__((weak)) BOOL x11_show_window(HANDLE window, int command);
 #endif
