@@ -8,6 +8,7 @@ using System.Text;
 namespace SybeTo {
 	public static class BackupNative {
 		const int ThreadModeBackgroundBegin = 0x00010000;
+		public const uint Directory = BackupRules.DirectoryAttribute, ReparsePoint = BackupRules.ReparseAttribute;
 		[StructLayout(LayoutKind.Sequential, CharSet=CharSet.Unicode)]
 		struct FindData { public uint Attributes, CreationLow, CreationHigh, AccessLow, AccessHigh, WriteLow, WriteHigh, SizeHigh, SizeLow, Reserved0, Reserved1;
 			[MarshalAs(UnmanagedType.ByValTStr, SizeConst=260)] public string Name;
