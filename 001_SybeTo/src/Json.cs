@@ -74,8 +74,23 @@ namespace SybeTo {
         /// Fills public fields and properties; "null" gives null and malformed text throws.
         /// </summary>
         public static T Read<T>(string json) {
-            // Mono's serializer refuses a bare "null", which .NET reads as null.
-            return json != null && json.Trim() == "null" ? default(T) : Serializer().Deserialize<T>(json);
+            // Mono's serializer refuses a bare "null", which .NET reads as null, and reads a text cut
+            // short as if it were closed there, so a torn file is refused here.
+            if (json != null && json.Trim() == "null") return default(T);
+            if (!Closed(json)) throw new ArgumentException("The JSON text ends early.");
+            return Serializer().Deserialize<T>(json);
+        }
+
+        static bool Closed(string json) {
+            int depth = 0; bool text = false;
+            for (int i = 0; json != null && i < json.Length; i++) {
+                char c = json[i];
+                if (text) { if (c == '\\') i++; else if (c == '"') text = false; }
+                else if (c == '"') text = true;
+                else if (c == '{' || c == '[') depth++;
+                else if (c == '}' || c == ']') depth--;
+            }
+            return depth == 0 && !text;
         }
 
         public static string Write(object value) { return Serializer().Serialize(value); }
