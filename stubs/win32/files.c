@@ -275,25 +275,25 @@ EXPORT HANDLE CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *se
    answers like a SUBST drive, "\??\" and that folder. */
 EXPORT DWORD QueryDosDeviceW(const WCHAR *device, WCHAR *target, DWORD length)
 {
-    char *name = utf8_from_wide(device), *folder, *up, text[4200];
-    char key[] = "WIN32_DRIVE_X";
+    WCHAR root[4] = { device ? device[0] : 0, ':', '\\', 0 };
+    char *folder, *up, text[4200];
+    WCHAR wide[4200];
     struct stat st, parent;
     DWORD n;
-    if (!name || strlen(name) != 2 || name[1] != ':') { free(name); win_error(2); return 0; }
-    key[12] = (char)(name[0] & ~0x20);
-    free(name);
-    folder = getenv(key);
-    if (!folder || !*folder || stat(folder, &st) != 0) { win_error(2); return 0; }
+    if (!device || !device[0] || device[1] != ':' || device[2]) { win_error(2); return 0; }
+    folder = linux_path(root);
+    if (!folder || stat(folder, &st) != 0) { free(folder); win_error(2); return 0; }
     up = malloc(strlen(folder) + 4);
     sprintf(up, "%s/..", folder);
     if (stat(up, &parent) != 0 || parent.st_dev != st.st_dev || parent.st_ino == st.st_ino)
         snprintf(text, sizeof text, "\\Device\\Volume%u_%u", (unsigned)major(st.st_dev), (unsigned)minor(st.st_dev));
     else
         snprintf(text, sizeof text, "\\??\\%s", folder);
-    free(up);
-    n = (DWORD)strlen(text);
+    free(up); free(folder);
+    wide_name(wide, 4200, text);
+    for (n = 0; wide[n]; n++) { }
     if (n + 2 > length) { win_error(122); return 0; } /* ERROR_INSUFFICIENT_BUFFER */
-    wide_name(target, (int)length, text);
+    memcpy(target, wide, (n + 1) * sizeof(WCHAR));
     target[n + 1] = 0; /* the list ends with a second terminator */
     return n + 2;
 }
