@@ -118,7 +118,8 @@ public class BackupTests : IDisposable
             "{\"protocol\":1,\"enabled\":true,\"run_now_id\":\"now-1\",\"chunk_bytes\":65536,\"max_file_bytes\":300000," +
             "\"idle_minutes\":5,\"window\":{\"start\":\"11:00\",\"end\":\"13:00\"}}") };
         bool busy = false; int busyChecks = 0;
-        var signals = new BackupSignals { Now = () => new DateTime(2026, 3, 2, 12, 0, 0), IdleMilliseconds = () => 3600000,
+        DateTime now = new DateTime(2026, 3, 2, 12, 0, 0);
+        var signals = new BackupSignals { Now = () => now, IdleMilliseconds = () => 3600000,
             JobActive = () => busy && ++busyChecks <= 2 };
         var audit = new List<string>();
         var service = Service(server, signals, audit);
@@ -166,6 +167,17 @@ public class BackupTests : IDisposable
         service.Step();
         Assert.Equal(opened, server.Calls.Count(c => c == "POST /v1/agent/backup/runs"));
         Assert.Equal("idle", service.State);
+
+        // A resync the next night starts the index afresh: every file is reported again, and no chunk
+        // the server holds is sent twice.
+        server.Plan["resync_id"] = "r2";
+        now = now.AddDays(1);
+        int puts = server.Puts.Count;
+        service.Step();
+        Assert.Contains(audit, e => e.StartsWith("backup-index-reset"));
+        Assert.Equal(2L, Convert.ToInt64(server.Finished["files_uploaded"]));
+        Assert.Equal(puts, server.Puts.Count);
+        Assert.Equal(2, Convert.ToInt32(service.Status()["index_files"]));
     }
 
     [Fact]
