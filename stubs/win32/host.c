@@ -1,5 +1,5 @@
 /* Stand-in (stubs/win32): the flat Windows functions of the desktop host (RenlaVan.exe) over Linux.
-   kernel32: CreateSymbolicLinkW, GetFileAttributesW, GetShortPathNameW, GetLongPathNameW, CreateFileW,
+   kernel32: CreateSymbolicLinkW, GetFileAttributesW, GetShortPathNameW, GetLongPathNameW,
    SetErrorMode.
    user32: SetProcessDpiAwarenessContext, SetProcessDPIAware, DestroyIcon (+ IsWindowVisible and
    ShowWindow of user32.c). Paths go through linux_path(), so "X:\..." names the folder of
@@ -75,25 +75,6 @@ static DWORD same_name(const WCHAR *path, WCHAR *buffer, DWORD length)
 
 EXPORT DWORD GetShortPathNameW(const WCHAR *path, WCHAR *buffer, DWORD length) { return same_name(path, buffer, length); }
 EXPORT DWORD GetLongPathNameW(const WCHAR *path, WCHAR *buffer, DWORD length) { return same_name(path, buffer, length); }
-
-/* Opening an existing file or folder (OPEN_EXISTING, 3) to hold it. Linux cannot pin a path by an
-   open handle (a rename succeeds regardless of sharing), and the handle ends up in Mono's
-   SafeFileHandle, which never calls CloseHandle here; so the call checks that the path exists and
-   answers with a handle that holds no resource. */
-EXPORT HANDLE CreateFileW(const WCHAR *path, DWORD access_mode, DWORD share, void *security, DWORD disposition, DWORD flags, HANDLE template_file)
-{
-    static intptr_t next = 0x40000000;
-    char *name = linux_path(path);
-    struct stat info;
-    (void)access_mode; (void)share; (void)security; (void)template_file;
-    if (!name) return INVALID_HANDLE;
-    if (disposition != 3) { free(name); win_error(50); return INVALID_HANDLE; } /* ERROR_NOT_SUPPORTED */
-    if (stat(name, &info) != 0) { win_error(error_of(errno)); free(name); return INVALID_HANDLE; }
-    free(name);
-    /* Folders open only with FILE_FLAG_BACKUP_SEMANTICS. */
-    if (S_ISDIR(info.st_mode) && !(flags & 0x02000000)) { win_error(5); return INVALID_HANDLE; }
-    return (HANDLE)__atomic_add_fetch(&next, 4, __ATOMIC_SEQ_CST);
-}
 
 /* Linux shows no critical-error or fault dialogs; the mode is kept so the previous one is returned.
    // shared: also needed by the launcher and the bridge (Velvimex.QuietRuntime) */
