@@ -58,7 +58,7 @@ static class BackgroundLauncher {
             target = LocalPath(args[1], false); if (!String.Equals(Path.GetFileName(target), "unified-updater.ps1", StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("The update helper is not supported.");
             string request = LocalPath(args[2], false), task = args[3] ?? "";
             // \z anchors at the true end, so a trailing newline cannot pass.
-            if (!Regex.IsMatch(task, @"\AGRABO Desktop Update [a-f0-9]{16}-[a-f0-9]{32}\z")) throw new ArgumentException("The update task is not supported.");
+            if (!Regex.IsMatch(task, @"\AIXVONIA Desktop Update [a-f0-9]{16}-[a-f0-9]{32}\z")) throw new ArgumentException("The update task is not supported.");
             working = Path.GetDirectoryName(target);
             extra = " -RequestFile " + Quote(request) + " -TaskName " + Quote(task);
         } else throw new ArgumentException("The background operation is not supported.");
