@@ -119,10 +119,10 @@ internal sealed class LocalPiService : ServiceBase
         IntPtr job = IntPtr.Zero;
         try
         {
-            if (!WindowsIdentity.GetCurrent().IsSystem) throw new UnauthorizedAccessException();
             // Returns 2 for a malformed or non-positive pid and 1 for any other failure, including
             // a pid that does not exist.
             int pid; if (!int.TryParse(value, out pid) || pid < 1) return 2;
+            if (!WindowsIdentity.GetCurrent().IsSystem) throw new UnauthorizedAccessException();
             using (Process owned = Process.GetProcessById(pid))
             {
                 string node = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "package", "node.exe");
