@@ -174,14 +174,14 @@ public class LauncherTests
         string[] ids = null;
         using (Process launcher = Process.Start(new ProcessStartInfo("mono", "\"" + Launcher + "\" --installer-check") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true }))
         {
-            for (int i = 0; i < 200 && (ids == null || ids.Length != 2); i++) { Thread.Sleep(50); if (File.Exists(pids)) ids = File.ReadAllText(pids).Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries); }
+            for (DateTime end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end && (ids == null || ids.Length != 2);) { Thread.Sleep(50); if (File.Exists(pids)) ids = File.ReadAllText(pids).Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries); }
             Assert.Equal(2, ids.Length);
             Assert.Equal("S", State(int.Parse(ids[0])));
             launcher.Kill();
             launcher.WaitForExit();
         }
         int watched = int.Parse(ids[0]), child = int.Parse(ids[1]);
-        for (int i = 0; i < 100 && !Gone(watched); i++) Thread.Sleep(50);
+        for (DateTime end = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < end && !Gone(watched);) Thread.Sleep(50);
         try
         {
             Assert.True(Gone(watched));

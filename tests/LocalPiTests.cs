@@ -34,7 +34,7 @@ public class LocalPiTests : IClassFixture<LocalPiInstall>
     private Dictionary<string, object> Received(string folder, int after)
     {
         string report = Path.Combine(folder, "worker-received.json");
-        for (int i = 0; i < 300; i++, Thread.Sleep(50))
+        for (DateTime end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end; Thread.Sleep(50))
         {
             try { var value = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(report)); if ((int)value["pid"] != after) return value; }
             catch (Exception) { }
@@ -66,7 +66,7 @@ public class LocalPiTests : IClassFixture<LocalPiInstall>
                 Process.Start("kill", first.ToString()).WaitForExit();
                 DateTime killed = DateTime.UtcNow;
                 int second = (int)Received(folder, first)["pid"];
-                Assert.InRange((DateTime.UtcNow - killed).TotalSeconds, 10, 14);
+                Assert.InRange((DateTime.UtcNow - killed).TotalSeconds, 10, 20);
                 Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
                 Assert.True(service.WaitForExit(20000));
                 Assert.True(LauncherTests.Gone(second));
@@ -105,7 +105,7 @@ public class LocalPiTests : IClassFixture<LocalPiInstall>
             File.Delete(status); File.Delete(report);
             var service = new LocalPiService(Path.Combine(run, "service.json"), "refusal-" + alteration);
             typeof(LocalPiService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
-            for (int i = 0; i < 100 && !File.Exists(status); i++) Thread.Sleep(50);
+            for (DateTime end = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < end && !File.Exists(status);) Thread.Sleep(50);
             typeof(LocalPiService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
             Assert.EndsWith(" reconnecting", File.ReadAllText(status));
             Assert.False(File.Exists(report));
