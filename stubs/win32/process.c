@@ -6,6 +6,7 @@
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <fcntl.h>
+#include <pthread.h>
 #include <signal.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -24,8 +25,10 @@
 #define MAX_PIDS 256
 
 typedef struct { pid_t pid; int refs, suspended, reaped; DWORD code, terminated; } Proc;
-typedef struct { int fd; pid_t watcher; DWORD flags; int count; pid_t pids[MAX_PIDS]; } Job;
+typedef struct Job { int fd; pid_t watcher; DWORD flags; int count; pid_t pids[MAX_PIDS]; struct Job *next; } Job;
 static DWORD error_mode;
+static Job *jobs;
+static pthread_mutex_t jobs_lock = PTHREAD_MUTEX_INITIALIZER;
 
 EXPORT DWORD SetErrorMode(DWORD mode)
 {
@@ -105,6 +108,9 @@ static void watch(int fd)
 static void close_job(void *obj)
 {
     Job *job = obj;
+    pthread_mutex_lock(&jobs_lock);
+    for (Job **link = &jobs; *link; link = &(*link)->next) if (*link == job) { *link = job->next; break; }
+    pthread_mutex_unlock(&jobs_lock);
     close(job->fd);
     waitpid(job->watcher, NULL, 0);
     free(job);
@@ -124,6 +130,10 @@ static HANDLE create_job(void)
     close(ends[0]);
     if (job->watcher < 0) { close(ends[1]); free(job); win_error(8); return NULL; }
     job->fd = ends[1];
+    pthread_mutex_lock(&jobs_lock);
+    job->next = jobs;
+    jobs = job;
+    pthread_mutex_unlock(&jobs_lock);
     return handle_new(H_JOB, job, close_job);
 }
 
@@ -148,14 +158,15 @@ EXPORT BOOL SetInformationJobObject(HANDLE handle, int kind, void *info, DWORD s
     return send_job(job, 1, (int32_t)job->flags);
 }
 
-/* The job that holds a process, found among the jobs of this process's handle table. */
+/* The job that holds a process, among the jobs this process has open. */
 static Job *job_of(pid_t pid)
 {
-    for (intptr_t h = 0x10000; h < 0x10000 + 4096 * 4; h += 4) {
-        Job *job = handle_get((HANDLE)h, H_JOB);
-        for (int i = 0; job && i < job->count; i++) if (job->pids[i] == pid) return job;
-    }
-    return NULL;
+    Job *found = NULL;
+    pthread_mutex_lock(&jobs_lock);
+    for (Job *job = jobs; job && !found; job = job->next)
+        for (int i = 0; i < job->count; i++) if (job->pids[i] == pid) found = job;
+    pthread_mutex_unlock(&jobs_lock);
+    return found;
 }
 
 EXPORT BOOL QueryInformationJobObject(HANDLE handle, int kind, void *info, DWORD size, DWORD *returned)
