@@ -114,7 +114,8 @@ public class ConnectorTests : IDisposable
         Assert.False(steps[0].ContainsKey("frame_artifact_id"));
         Assert.Equal("art-2", steps[1]["frame_artifact_id"]);
         Assert.Equal(new object[] { "art-2" }, ((IEnumerable)result["artifact_ids"]).Cast<object>().ToArray());
-        Assert.Equal("completed", new RemoteLedger().Load("job-1").State);
+        // The ledger records the completion once the server has answered it.
+        WaitFor(() => new RemoteLedger().Load("job-1").State == "completed");
         WaitFor(() => server.Heartbeats.Any(h => Json.Str(h, "connector_state", "").StartsWith("Connected")));
         Assert.Equal(3.0, Json.Number(server.Heartbeats.First(), "cpu", 0));
 

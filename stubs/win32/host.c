@@ -1,6 +1,5 @@
 /* Stand-in (stubs/win32): the flat Windows functions of the desktop host (RenlaVan.exe) over Linux.
-   kernel32: CreateSymbolicLinkW, GetFileAttributesW, GetShortPathNameW, GetLongPathNameW,
-   SetErrorMode.
+   kernel32: CreateSymbolicLinkW, GetFileAttributesW, GetShortPathNameW, GetLongPathNameW.
    user32: SetProcessDpiAwarenessContext, SetProcessDPIAware, DestroyIcon (+ IsWindowVisible and
    ShowWindow of user32.c). Paths go through linux_path(), so "X:\..." names the folder of
    WIN32_DRIVE_X. */
@@ -76,11 +75,6 @@ static DWORD same_name(const WCHAR *path, WCHAR *buffer, DWORD length)
 EXPORT DWORD GetShortPathNameW(const WCHAR *path, WCHAR *buffer, DWORD length) { return same_name(path, buffer, length); }
 EXPORT DWORD GetLongPathNameW(const WCHAR *path, WCHAR *buffer, DWORD length) { return same_name(path, buffer, length); }
 
-/* Linux shows no critical-error or fault dialogs; the mode is kept so the previous one is returned.
-   // shared: also needed by the launcher and the bridge (Velvimex.QuietRuntime) */
-static DWORD error_mode;
-
-EXPORT DWORD SetErrorMode(DWORD mode) { return __atomic_exchange_n(&error_mode, mode, __ATOMIC_SEQ_CST); }
 
 /* DPI awareness is set once per process; X11 has no per-process scaling, so it is only recorded. */
 static int dpi_awareness;
