@@ -32,10 +32,13 @@ internal sealed class DuplicateScanResult {
 internal static class DuplicateScanner {
     /// <summary>
     /// The long-path prefix lifts the MAX_PATH limit; already prefixed paths are left unchanged so
-    /// the prefix is never doubled.
+    /// the prefix is never doubled. A UNC path takes the UNC form of the prefix; a path without a
+    /// drive letter (a Unix path) has no prefix.
     /// </summary>
     public static string IOPath(string path) {
-        return path.StartsWith(@"\\?\", StringComparison.Ordinal) ? path : @"\\?\" + path;
+        if (path.StartsWith(@"\\?\", StringComparison.Ordinal)) return path;
+        if (path.StartsWith(@"\\", StringComparison.Ordinal)) return @"\\?\UNC\" + path.Substring(2);
+        return path.Length > 1 && path[1] == ':' ? @"\\?\" + path : path;
     }
 
     private static string Csv(string value) {

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 
 /// <summary>
-/// Entry point of RenlaVan.exe. It dispatches the self-test switches; the normal start (status
-/// window, tray, connection) belongs beside them.
+/// Entry point of RenlaVan.exe: the normal start (status window, tray, connection; --minimized
+/// stays hidden, --exit ends the running host) and the self-test switches.
 /// </summary>
 static class HostProgram {
     /// <summary>
@@ -24,11 +24,12 @@ static class HostProgram {
     static int Main(string[] args) {
         HostDependencies.ConfigureDpi();
         string command = args.Length > 0 ? args[0] : "";
+        if (args.Length == 0 || (args.Length == 1 && (command == "--minimized" || command == "--exit"))) return HostWindow.Run(command == "--minimized", command == "--exit");
         if (command == "--self-test") return SelfTest(args.Skip(1).ToArray());
         if (args.Length == 2 && command == "--test-quiet-fault") return HostTests.RunQuietFault(args[1], false);
         if (args.Length == 2 && command == "--test-quiet-fatal") return HostTests.RunQuietFault(args[1], true);
         if (args.Length == 2 && command == "--test-builder-worker") return HostTests.RunBuilderWorker(args[1]);
-        Console.Error.WriteLine("Usage: RenlaVan.exe --self-test [" + string.Join("|", Suites.Select(s => s.Key)) + "]... | --test-builder-worker <node> | --test-quiet-fault <dir> | --test-quiet-fatal <dir>");
+        Console.Error.WriteLine("Usage: RenlaVan.exe [--minimized|--exit] | --self-test [" + string.Join("|", Suites.Select(s => s.Key)) + "]... | --test-builder-worker <node> | --test-quiet-fault <dir> | --test-quiet-fatal <dir>");
         return 2;
     }
 

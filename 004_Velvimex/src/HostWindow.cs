@@ -1,0 +1,170 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.IO.Pipes;
+using System.Runtime.InteropServices;
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Velvimex;
+
+/// <summary>
+/// The normal start of the host: the status window "IXVONIA Builder" with the connection's status and
+/// activity, the tray icon, the connection and the Bridge's supervision. One host runs per Windows
+/// account: the Global mutex of HostOperations.MutexName, and a pipe of the same name on which the
+/// running host answers a later start ("show" brings its window forward, "exit" ends it). Named
+/// mutexes do not span processes under Mono, where the pipe alone finds the running host.
+/// </summary>
+internal sealed class HostWindow : BackgroundForm {
+    const int TrayCallback = 0x8051;
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    static extern bool Shell_NotifyIconW(uint operation, ref TrayData data);
+
+    readonly string sid, executable, data, pipe;
+    readonly Label status = new Label(), activity = new Label(), detail = new Label();
+    System.Threading.Timer ticker;
+    readonly TunnelTrayIcons icons;
+    TrayRegistration tray;
+    HostConnection connection;
+    BridgeSupervisor bridge;
+    bool exiting;
+    int phase, shown = -1;
+
+    internal static int Run(bool quiet, bool exit) {
+        string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IXVONIA Builder");
+        if (quiet) QuietGuiRuntime.Install(data);
+        string sid = Sid(), name = HostOperations.MutexName(sid);
+        bool created;
+        using (new Mutex(true, name, out created)) {
+            if (Signal(name, exit ? "exit" : quiet ? "none" : "show", created ? 1000 : 120000) || !created) return 0;
+            if (exit) { Console.Error.WriteLine("IXVONIA Builder is not running"); return 1; }
+            Directory.CreateDirectory(data);
+            Application.EnableVisualStyles();
+            Application.Run(new HostWindow(quiet, sid, typeof(HostWindow).Assembly.Location, data, name));
+            return QuietRuntime.Failed ? 1 : 0;
+        }
+    }
+
+    /// <summary>
+    /// Mono has no SIDs (WindowsIdentity.User is not implemented): there the account name stands for it.
+    /// </summary>
+    static string Sid() {
+        using (WindowsIdentity user = WindowsIdentity.GetCurrent()) {
+            try { return user.User.Value; } catch (NotImplementedException) { return user.Name; }
+        }
+    }
+
+    /// <summary>
+    /// True when a running host took the request.
+    /// </summary>
+    static bool Signal(string name, string request, int timeout) {
+        try {
+            using (NamedPipeClientStream client = new NamedPipeClientStream(".", name, PipeDirection.InOut)) {
+                client.Connect(timeout);
+                byte[] line = Encoding.UTF8.GetBytes(request + "\n");
+                client.Write(line, 0, line.Length);
+                client.Flush();
+                return client.ReadByte() == 1;
+            }
+        } catch (TimeoutException) { return false; }
+        catch (IOException) { return false; }
+    }
+
+    void Listen() {
+        while (!IsDisposed) {
+            try {
+                using (NamedPipeServerStream server = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1)) {
+                    server.WaitForConnection();
+                    StringBuilder request = new StringBuilder();
+                    for (int b; (b = server.ReadByte()) > 0 && b != '\n'; ) request.Append((char)b);
+                    if (request.ToString() == "show") BeginInvoke(new Action(ShowStatus));
+                    if (request.ToString() == "exit") BeginInvoke(new Action(Exit));
+                    server.WriteByte(1);
+                    server.Flush();
+                }
+            } catch (Exception) {
+                Thread.Sleep(1000);
+            }
+        }
+    }
+
+    HostWindow(bool quiet, string sid, string executable, string data, string pipe) : base(quiet) {
+        this.sid = sid; this.executable = executable; this.data = data; this.pipe = pipe;
+        Text = "IXVONIA Builder";
+        ClientSize = new Size(440, 150);
+        FormBorderStyle = FormBorderStyle.FixedSingle;
+        MaximizeBox = false;
+        StartPosition = FormStartPosition.CenterScreen;
+        BackColor = Color.White;
+        using (Icon mark = Icon.ExtractAssociatedIcon(executable)) { Icon = (Icon)mark.Clone(); icons = new TunnelTrayIcons(Icon); }
+        status.SetBounds(24, 20, 392, 34);
+        status.Font = new Font(Font.FontFamily, 16F, FontStyle.Bold);
+        activity.SetBounds(24, 60, 392, 24);
+        detail.SetBounds(24, 92, 392, 44);
+        detail.ForeColor = Color.DimGray;
+        Controls.AddRange(new Control[] { status, activity, detail });
+    }
+
+    protected override void StartBackground() {
+        tray = new TrayRegistration(TrayRegistration.IdentityFor(sid, executable), Handle, TrayCallback, Shell_NotifyIconW);
+        connection = new HostConnection(HostCommands.Support(action => Invoke(action)));
+        connection.Start();
+        string bridgeExe = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(executable)), "Bridge", "current", "SolidWorksBridge.exe");
+        bridge = new BridgeSupervisor(bridgeExe, Path.Combine(data, "status.json"));
+        new Thread(Listen) { IsBackground = true, Name = "Host instance pipe" }.Start();
+        // A WinForms timer does not tick while a Mono form has never been shown: the ticks are posted.
+        ticker = new System.Threading.Timer(delegate { try { BeginInvoke(new Action(Tick)); } catch (InvalidOperationException) { } }, null, 0, 250);
+    }
+
+    /// <summary>
+    /// Shows the connection in the window and the tray; the tray icon changes only with its state or
+    /// arrow phase, and is added again when the shell lost it (a failed modify).
+    /// </summary>
+    void Tick() {
+        if (IsDisposed) return;
+        bool connected = connection.Connected;
+        TunnelState state = TunnelTrayPolicy.State(connected, !connected, connected, false);
+        phase = state == TunnelState.Connecting ? (phase + 1) % 8 : 0;
+        status.Text = HostConnectionPresentation.Status(connected, false, true, connected, false, false);
+        activity.Text = HostConnectionPresentation.Activity(connected, true, connected, false, false, false);
+        string error = connection.LastError;
+        detail.Text = "Bridge: " + bridge.State + (connected || error == null ? "" : "\r\nLast error: " + error);
+        int key = (int)state * 8 + phase;
+        if (key == shown) return;
+        Icon icon = icons.Get(state, phase);
+        if (tray.Update(icon, state) || tray.Replace(icon, state)) shown = key;
+    }
+
+    void ShowStatus() {
+        Show();
+        if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+        Activate();
+    }
+
+    void Exit() {
+        exiting = true;
+        Close();
+    }
+
+    protected override void WndProc(ref Message m) {
+        // Version 4 tray callbacks carry the event in the low word: a click or selection opens the window.
+        int click = (int)((long)m.LParam & 0xFFFF);
+        if (m.Msg == TrayCallback && (click == 0x202 || click == 0x400 || click == 0x401)) ShowStatus();
+        base.WndProc(ref m);
+    }
+
+    protected override void OnFormClosing(FormClosingEventArgs e) {
+        if (!exiting && HostOperations.HideOnClose(e.CloseReason)) { e.Cancel = true; Hide(); return; }
+        base.OnFormClosing(e);
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e) {
+        if (ticker != null) ticker.Dispose();
+        if (connection != null) connection.Dispose();
+        if (bridge != null) bridge.Dispose();
+        if (tray != null) tray.Remove();
+        icons.Dispose();
+        base.OnFormClosed(e);
+    }
+}
