@@ -58,7 +58,7 @@ internal sealed class HostConnection : IDisposable {
             } finally {
                 socket = null;
                 lifetime.Invalidate(ticket);
-                if (Connected) Console.WriteLine("Disconnected: " + LastError);
+                if (Connected && !stop.IsCancellationRequested) Console.WriteLine("Disconnected: " + LastError);
                 Connected = false;
             }
             await HostConnectionWorkers.Backoff(Math.Min(15000, 1000 << Math.Min(failures, 4)), stop.Token);
@@ -88,8 +88,9 @@ internal sealed class HostConnection : IDisposable {
     /// Runs one command and sends its reply; progress messages go out before it.
     /// </summary>
     internal async Task Run(Dictionary<string, object> command, CommandLifetime.Ticket ticket) {
-        object id;
+        object id, name;
         command.TryGetValue("id", out id);
+        command.TryGetValue("command", out name);
         Dictionary<string, object> reply = new Dictionary<string, object> { { "type", "reply" }, { "id", id } };
         try {
             reply["result"] = commands.Run(lifetime, ticket, command, delegate(Dictionary<string, object> step) {
@@ -101,7 +102,7 @@ internal sealed class HostConnection : IDisposable {
             while (error is AggregateException && error.InnerException != null) error = error.InnerException;
             reply["ok"] = false; reply["error"] = error.Message;
         }
-        Console.WriteLine("Command " + command["command"] + " " + id + ": " + (true.Equals(reply["ok"]) ? "ok" : reply["error"]));
+        Console.WriteLine("Command " + name + " " + id + ": " + (true.Equals(reply["ok"]) ? "ok" : reply["error"]));
         await Send(reply, ticket);
     }
 
