@@ -214,14 +214,13 @@ internal static class CameraPipe {
     }
     public static void ConnectServer(NamedPipeServerStream pipe, CancellationToken cancel, int milliseconds) {
         var wait = pipe.BeginWaitForConnection(null, null); var handle = wait.AsyncWaitHandle;
-        try {
-            // Returns 0 when a client connected, 1 when the caller cancelled, and WaitTimeout
-            // otherwise.
-            int completed = WaitHandle.WaitAny(new[] { handle, cancel.WaitHandle }, milliseconds);
-            if (completed == 1) throw new OperationCanceledException(cancel);
-            if (completed != 0) throw new TimeoutException("Camera worker did not connect");
-            pipe.EndWaitForConnection(wait);
-        } finally { handle.Close(); }
+        // Returns 0 when a client connected, 1 when the caller cancelled, and WaitTimeout
+        // otherwise. On cancel and timeout the wait is still pending and its completion sets the
+        // handle, so the handle is closed only once the connection has completed.
+        int completed = WaitHandle.WaitAny(new[] { handle, cancel.WaitHandle }, milliseconds);
+        if (completed == 1) throw new OperationCanceledException(cancel);
+        if (completed != 0) throw new TimeoutException("Camera worker did not connect");
+        try { pipe.EndWaitForConnection(wait); } finally { handle.Close(); }
     }
     public static void WriteBytes(BinaryWriter writer, byte[] value, int maximum) { if (value == null || value.Length > maximum) throw new IOException("Camera pipe payload is too large"); writer.Write(value.Length); writer.Write(value); }
     /// <summary>

@@ -22,6 +22,8 @@ static class HostProgram {
 
     [STAThread]
     static int Main(string[] args) {
+        int workerExit;
+        if (CameraSession.TryRun(args, out workerExit)) return workerExit;
         HostDependencies.ConfigureDpi();
         string command = args.Length > 0 ? args[0] : "";
         if (command == "--self-test") return SelfTest(args.Skip(1).ToArray());

@@ -30,7 +30,7 @@ internal static class NetworkSupport {
         var adapters = provider.GetAdapters().Take(MaxAdapters).Select(a => new {
             id = a.Id, name = a.Name, type = a.Type, status = a.Status, mac = a.Mac,
             addresses = a.Addresses ?? new string[0],
-            prefix_length = a.DiscoveryAddress == null ? null : a.DiscoveryAddress.ToString(),
+            prefix_length = a.DiscoveryMask == null ? (int?)null : Prefix(IpNumber(a.DiscoveryMask)),
             netmask = a.DiscoveryMask == null ? null : a.DiscoveryMask.ToString(),
             gateway = a.Gateway ?? new string[0], dns = a.Dns ?? new string[0],
             dhcp_enabled = a.DhcpEnabled, link_mbps = a.LinkMbps,

@@ -80,9 +80,9 @@ internal sealed class WindowsNetworkSupportProvider : INetworkSupportProvider
     {
         Task<IPAddress[]> task = System.Net.Dns.GetHostAddressesAsync(target);
         Task completed = await Task.WhenAny(task, Task.Delay(timeout));
-        // The lookup itself is not cancelled on timeout; it keeps running and its result is
-        // discarded.
-        if (!ReferenceEquals(completed, task)) throw new TimeoutException();
+        // The lookup itself is not cancelled on timeout; it keeps running, its result is
+        // discarded and a late failure is observed.
+        if (!ReferenceEquals(completed, task)) { task.ContinueWith(t => { var ignored = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted); throw new TimeoutException(); }
         // Awaiting the finished task rethrows any lookup failure, such as an unknown host, to the
         // caller.
         IPAddress[] result = await task;
@@ -95,10 +95,10 @@ internal sealed class WindowsNetworkSupportProvider : INetworkSupportProvider
         {
             Task connect = client.ConnectAsync(target, port);
             Task completed = await Task.WhenAny(connect, Task.Delay(timeout));
-            // Closing the client abandons the pending connect; a timeout is reported as
-            // TimeoutException rather than false, so callers must tell "timed out" apart from
-            // "refused".
-            if (!ReferenceEquals(completed, connect)) { client.Close(); throw new TimeoutException(); }
+            // Closing the client abandons the pending connect, whose failure is then observed; a
+            // timeout is reported as TimeoutException rather than false, so callers must tell
+            // "timed out" apart from "refused".
+            if (!ReferenceEquals(completed, connect)) { client.Close(); connect.ContinueWith(t => { var ignored = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted); throw new TimeoutException(); }
             await connect;
             return client.Connected;
         }
