@@ -115,6 +115,7 @@ internal sealed class CameraChannel : IDisposable {
 
 internal sealed class CameraChildWorker : ICameraWorker {
     private readonly CameraChildWorkerFactory factory;
+    private readonly object gate = new object();
     private CameraChannel channel;
     private volatile CameraFrame latest;
     private volatile bool stopped;
@@ -123,7 +124,7 @@ internal sealed class CameraChildWorker : ICameraWorker {
     public Task<CameraWorkerInfo> StartAsync(string deviceId, CancellationToken cancellation) {
         return Task.Run(() => {
             var opened = factory.Open("capture", cancellation);
-            lock (this) { if (stopped) { opened.Dispose(); throw new OperationCanceledException("Camera capture stopped"); } channel = opened; }
+            lock (gate) { if (stopped) { opened.Dispose(); throw new OperationCanceledException("Camera capture stopped"); } channel = opened; }
             var info = opened.Guard(cancellation, () => {
                 CameraPipe.WriteString(opened.Writer, deviceId, CameraChildWorkerFactory.MaxText); opened.Writer.Flush();
                 byte kind = opened.Reader.ReadByte();
@@ -139,7 +140,7 @@ internal sealed class CameraChildWorker : ICameraWorker {
 
     public void Stop(int milliseconds) {
         CameraChannel current;
-        lock (this) { stopped = true; current = channel; }
+        lock (gate) { stopped = true; current = channel; }
         if (current != null) current.Dispose();
     }
 
