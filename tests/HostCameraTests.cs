@@ -26,18 +26,16 @@ public class HostCameraTests
     }
 
     [Fact]
-    public async Task ListAndStartReportMediaFoundationUnavailable()
+    public void ListAndStartReportMediaFoundationUnavailable()
     {
-        using (var commands = new HostDeviceCommands(Path.Combine(Folder, "RenlaVan.exe")))
+        using (var host = new DeviceHost(Path.Combine(Folder, "RenlaVan.exe")))
         {
-            var list = await Assert.ThrowsAsync<InvalidOperationException>(() => commands.CameraList(Args()));
-            Assert.Equal("Media Foundation is unavailable on this computer", list.Message);
-            var start = await Assert.ThrowsAsync<InvalidOperationException>(() => commands.CameraStart(Args("device_id", Device, "lease_id", Lease)));
+            Assert.Equal("Media Foundation is unavailable on this computer", Assert.Throws<InvalidOperationException>(() => host.Run("camera_list", null)).Message);
+            var start = Assert.Throws<InvalidOperationException>(() => host.Run("camera_start", Args("device_id", Device, "lease_id", Lease)));
             Assert.Equal("Media Foundation is unavailable on this computer", start.Message);
-            var status = (Dictionary<string, object>)await commands.CameraStatus(Args());
-            Assert.Equal("active=False ready=False state=error error=Media Foundation is unavailable on this computer", string.Join(" ", status.Select(p => p.Key + "=" + p.Value)));
-            await Assert.ThrowsAsync<ArgumentException>(() => commands.CameraStart(Args("device_id", Device)));
-            await Assert.ThrowsAsync<ArgumentException>(() => commands.CameraFrame(Args("lease_id", Lease, "jpeg", "x")));
+            Assert.Equal("active=False ready=False state=error error=Media Foundation is unavailable on this computer", string.Join(" ", host.Run("camera_status", null).Select(p => p.Key + "=" + p.Value)));
+            Assert.Throws<ArgumentException>(() => host.Run("camera_start", Args("device_id", Device)));
+            Assert.Equal("Unsupported argument: jpeg", Assert.Throws<ArgumentException>(() => host.Run("camera_frame", Args("lease_id", Lease, "jpeg", "x"))).Message);
         }
     }
 
@@ -213,16 +211,16 @@ public class HostCameraTests
         clock.Now += 10000; Assert.Equal("active", session.Frame(Lease)["state"]);
         clock.Now += 14999; session.TickExpiry();
         Assert.Equal(true, session.Status()["active"]);
-        using (var commands = new HostDeviceCommands(session))
+        using (var host = new DeviceHost(new HostDeviceCommands(session)))
         {
             clock.Now += 1;
             for (int i = 0; i < 40 && factory.Workers[0].Stops == 0; i++) Thread.Sleep(100);
             Assert.Equal(1, factory.Workers[0].Stops);
             Assert.Equal("inactive", session.Status()["state"]);
-            await commands.CameraStart(Args("device_id", Device, "lease_id", Lease));
-            commands.Disconnected();
+            Assert.Equal("warming_up", host.Run("camera_start", Args("device_id", Device, "lease_id", Lease))["state"]);
+            host.Disconnect();
             Assert.Equal(1, factory.Workers[1].Stops);
-            Assert.Equal(false, ((Dictionary<string, object>)await commands.CameraStatus(Args()))["active"]);
+            Assert.Equal("inactive", session.Status()["state"]);
         }
     }
 

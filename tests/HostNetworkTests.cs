@@ -11,6 +11,28 @@ using System.Web.Script.Serialization;
 using Xunit;
 
 /// <summary>
+/// The host's command table with the network and camera commands, run as the connection runs
+/// them (a live ticket of one connection).
+/// </summary>
+sealed class DeviceHost : IDisposable
+{
+    readonly HostCommands commands = new HostCommands();
+    readonly CommandLifetime lifetime = new CommandLifetime();
+    readonly CommandLifetime.Ticket ticket;
+    internal readonly HostDeviceCommands Devices;
+    internal DeviceHost(HostDeviceCommands devices) { Devices = devices; devices.AddTo(commands); ticket = lifetime.Begin(CancellationToken.None); }
+    internal DeviceHost(string exe) : this(new HostDeviceCommands(exe)) {}
+    internal Dictionary<string, object> Run(string command, Dictionary<string, object> args)
+    {
+        var json = new JavaScriptSerializer();
+        object result = commands.Run(lifetime, ticket, new Dictionary<string, object> { { "command", command }, { "args", args } }, step => { });
+        return (Dictionary<string, object>)json.DeserializeObject(json.Serialize(result));
+    }
+    internal void Disconnect() { lifetime.Invalidate(ticket); commands.Disconnect(); }
+    public void Dispose() { Devices.Dispose(); }
+}
+
+/// <summary>
 /// The host's network commands on this machine (probes only to 127.0.0.1 / localhost), and the
 /// rules they rest on, with a test provider wherever traffic would leave the machine.
 /// </summary>
@@ -30,11 +52,11 @@ public class HostNetworkTests
     }
 
     [Fact]
-    public async Task StatusListsThisMachinesAdapters()
+    public void StatusListsThisMachinesAdapters()
     {
-        using (var commands = new HostDeviceCommands("RenlaVan.exe"))
+        using (var host = new DeviceHost("RenlaVan.exe"))
         {
-            var adapters = ((object[])Json(await commands.NetworkStatus(Args()))["adapters"]).Cast<Dictionary<string, object>>().ToArray();
+            var adapters = ((object[])host.Run("network_status", null)["adapters"]).Cast<Dictionary<string, object>>().ToArray();
             var expected = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel).ToArray();
             Assert.Equal(expected.Select(n => n.Id), adapters.Select(a => (string)a["id"]));
             foreach (var adapter in adapters)
@@ -45,7 +67,7 @@ public class HostNetworkTests
                 // No adapter here is Wi-Fi; a Wi-Fi one would read through the WLAN stand-in.
                 Assert.Equal("not_wifi", ((Dictionary<string, object>)adapter["wireless"])["unavailable_reason"]);
             }
-            await Assert.ThrowsAsync<ArgumentException>(() => commands.NetworkStatus(Args("verbose", true)));
+            Assert.Equal("Unsupported argument: verbose", Assert.Throws<ArgumentException>(() => host.Run("network_status", Args("verbose", true))).Message);
         }
     }
 
@@ -60,12 +82,12 @@ public class HostNetworkTests
     }
 
     [Fact]
-    public async Task DevicesReadTheKernelNeighbourTable()
+    public void DevicesReadTheKernelNeighbourTable()
     {
         var provider = new WindowsNetworkSupportProvider();
         var arp = File.ReadAllLines("/proc/net/arp").Skip(1).Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
             .Where(f => Convert.ToInt32(f[2], 16) != 0 && f[3] != "00:00:00:00:00:00").ToArray();
-        using (var commands = new HostDeviceCommands("RenlaVan.exe"))
+        using (var host = new DeviceHost("RenlaVan.exe"))
             foreach (var adapter in provider.GetAdapters())
             {
                 var rows = arp.Where(f => f[5] == adapter.Name).Select(f => f[0] + " " + f[3].ToUpperInvariant()).OrderBy(t => t);
@@ -73,12 +95,12 @@ public class HostNetworkTests
                 Assert.Equal(rows, neighbors.Select(n => n.Ip + " " + n.Mac).OrderBy(t => t));
                 if (adapter.Status != "up" || adapter.DiscoveryAddress == null)
                 {
-                    var error = await Assert.ThrowsAsync<ArgumentException>(() => commands.NetworkDevices(Args("adapter_id", adapter.Id)));
+                    var error = Assert.Throws<ArgumentException>(() => host.Run("network_devices", Args("adapter_id", adapter.Id)));
                     Assert.Contains(adapter.Status != "up" ? "not connected" : "no connected private IPv4 subnet", error.Message);
                 }
                 else
                 {
-                    var devices = ((object[])Json(await commands.NetworkDevices(Args("adapter_id", adapter.Id.ToUpperInvariant())))["devices"]).Cast<Dictionary<string, object>>();
+                    var devices = ((object[])host.Run("network_devices", Args("adapter_id", adapter.Id.ToUpperInvariant()))["devices"]).Cast<Dictionary<string, object>>();
                     Assert.All(devices, d => Assert.Contains((string)d["ip"] + " " + d["mac"], rows));
                 }
             }
@@ -128,20 +150,20 @@ public class HostNetworkTests
         TaskScheduler.UnobservedTaskException += count;
         try
         {
-            using (var commands = new HostDeviceCommands("RenlaVan.exe"))
+            using (var host = new DeviceHost("RenlaVan.exe"))
             {
-                Func<Dictionary<string, object>, Task<Dictionary<string, object>>> run = async a => Json(await commands.NetworkProbe(a));
-                var ping = await run(Args("kind", "ping", "target", "127.0.0.1", "timeout_ms", 1000));
+                Func<Dictionary<string, object>, Dictionary<string, object>> run = a => host.Run("network_probe", a);
+                var ping = run(Args("kind", "ping", "target", "127.0.0.1", "timeout_ms", 1000));
                 Assert.Equal(true, ping["success"]); Assert.Null(ping["error_code"]);
-                var dns = await run(Args("kind", "dns", "target", "localhost"));
+                var dns = run(Args("kind", "dns", "target", "localhost"));
                 Assert.Equal(true, dns["success"]); Assert.Contains("127.0.0.1", ((object[])dns["addresses"]).Cast<string>());
-                var tcp = await run(Args("kind", "tcp", "target", "127.0.0.1", "port", open));
+                var tcp = run(Args("kind", "tcp", "target", "127.0.0.1", "port", open));
                 Assert.Equal(true, tcp["success"]); Assert.Equal(open, tcp["port"]);
-                var closed = await run(Args("kind", "tcp", "target", "127.0.0.1", "port", refused));
+                var closed = run(Args("kind", "tcp", "target", "127.0.0.1", "port", refused));
                 Assert.Equal(false, closed["success"]); Assert.Equal("network_error", closed["error_code"]);
-                var late = await run(Args("kind", "tcp", "target", "127.0.0.1", "port", backlogged, "timeout_ms", 200));
+                var late = run(Args("kind", "tcp", "target", "127.0.0.1", "port", backlogged, "timeout_ms", 200));
                 Assert.Equal(false, late["success"]); Assert.Equal("timeout", late["error_code"]);
-                var bad = await Assert.ThrowsAsync<ArgumentException>(() => commands.NetworkProbe(Args("kind", "tcp", "target", "127.0.0.1")));
+                var bad = Assert.Throws<ArgumentException>(() => run(Args("kind", "tcp", "target", "127.0.0.1")));
                 Assert.Equal("TCP probe requires port", bad.Message);
             }
             // The connect abandoned on timeout faults once its client is closed; that failure is

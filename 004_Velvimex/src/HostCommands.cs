@@ -18,6 +18,12 @@ internal sealed class HostCommands {
 
     internal void Add(string name, HostCommand handler) { handlers.Add(name, handler); }
 
+    /// <summary>
+    /// Run when a connection ends (the camera stops capturing).
+    /// </summary>
+    internal event Action Disconnected;
+    internal void Disconnect() { Action ended = Disconnected; if (ended != null) ended(); }
+
     internal object Run(CommandLifetime lifetime, CommandLifetime.Ticket ticket, Dictionary<string, object> message, Action<Dictionary<string, object>> progress) {
         object name, args;
         message.TryGetValue("command", out name);

@@ -58,6 +58,7 @@ internal sealed class HostConnection : IDisposable {
             } finally {
                 socket = null;
                 lifetime.Invalidate(ticket);
+                if (ticket != null) commands.Disconnect();
                 if (Connected) Console.WriteLine("Disconnected: " + LastError);
                 Connected = false;
             }

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 /// <summary>
 /// The network and camera commands of the host's connection. One camera session serves them: its
-/// lease expiry is checked every second, and Disconnected stops capture when the connection ends.
+/// lease expiry is checked every second, and capture stops when a connection ends.
 /// </summary>
 internal sealed class HostDeviceCommands : IDisposable {
     private readonly CameraSession camera;
@@ -21,21 +21,21 @@ internal sealed class HostDeviceCommands : IDisposable {
         expiry = new Timer(delegate { camera.TickExpiry(); }, null, 1000, 1000);
     }
 
-    public Task<object> NetworkStatus(Dictionary<string, object> args) { Allow(args); return Task.FromResult(NetworkSupport.Status()); }
-    public Task<object> NetworkDevices(Dictionary<string, object> args) { return NetworkSupport.Devices(args); }
-    public Task<object> NetworkProbe(Dictionary<string, object> args) { return NetworkSupport.Probe(args); }
-    public async Task<object> CameraList(Dictionary<string, object> args) { Allow(args); return await camera.List().ConfigureAwait(false); }
-    public async Task<object> CameraStart(Dictionary<string, object> args) {
-        Allow(args, "device_id", "lease_id");
-        return await camera.Start(Text(args, "device_id"), Text(args, "lease_id")).ConfigureAwait(false);
+    internal void AddTo(HostCommands commands) {
+        commands.Add("network_status", (args, cancel, progress) => { Allow(args); return NetworkSupport.Status(); });
+        commands.Add("network_devices", (args, cancel, progress) => Wait(NetworkSupport.Devices(args)));
+        commands.Add("network_probe", (args, cancel, progress) => Wait(NetworkSupport.Probe(args)));
+        commands.Add("camera_list", (args, cancel, progress) => { Allow(args); return Wait(camera.List(cancel)); });
+        commands.Add("camera_start", (args, cancel, progress) => { Allow(args, "device_id", "lease_id"); return Wait(camera.Start(Text(args, "device_id"), Text(args, "lease_id"), cancel)); });
+        commands.Add("camera_frame", (args, cancel, progress) => { Allow(args, "lease_id"); return camera.Frame(Text(args, "lease_id")); });
+        commands.Add("camera_stop", (args, cancel, progress) => { Allow(args, "lease_id"); return camera.Stop(Text(args, "lease_id")); });
+        commands.Add("camera_status", (args, cancel, progress) => { Allow(args); return camera.Status(); });
+        commands.Disconnected += camera.StopAll;
     }
-    public Task<object> CameraFrame(Dictionary<string, object> args) { Allow(args, "lease_id"); return Task.FromResult<object>(camera.Frame(Text(args, "lease_id"))); }
-    public Task<object> CameraStop(Dictionary<string, object> args) { Allow(args, "lease_id"); return Task.FromResult<object>(camera.Stop(Text(args, "lease_id"))); }
-    public Task<object> CameraStatus(Dictionary<string, object> args) { Allow(args); return Task.FromResult<object>(camera.Status()); }
 
-    public void Disconnected() { camera.StopAll(); }
     public void Dispose() { expiry.Dispose(); camera.Dispose(); }
 
+    private static T Wait<T>(Task<T> task) { return task.GetAwaiter().GetResult(); }
     private static void Allow(Dictionary<string, object> args, params string[] keys) {
         if (args == null) return;
         foreach (string key in args.Keys) if (Array.IndexOf(keys, key) < 0) throw new ArgumentException("Unsupported argument: " + key);

@@ -27,6 +27,7 @@ internal sealed class HostWindow : BackgroundForm {
     readonly TunnelTrayIcons icons;
     TrayRegistration tray;
     HostConnection connection;
+    HostDeviceCommands devices;
     BridgeSupervisor bridge;
     bool exiting;
     int phase, shown = -1;
@@ -108,7 +109,10 @@ internal sealed class HostWindow : BackgroundForm {
 
     protected override void StartBackground() {
         tray = new TrayRegistration(TrayRegistration.IdentityFor(sid, executable), Handle, TrayCallback, Shell_NotifyIconW);
-        connection = new HostConnection(HostCommands.Support(action => Invoke(action)));
+        HostCommands commands = HostCommands.Support(action => Invoke(action));
+        devices = new HostDeviceCommands(executable);
+        devices.AddTo(commands);
+        connection = new HostConnection(commands);
         connection.Start();
         string bridgeExe = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(executable)), "Bridge", "current", "SolidWorksBridge.exe");
         bridge = new BridgeSupervisor(bridgeExe, Path.Combine(data, "status.json"));
@@ -162,6 +166,7 @@ internal sealed class HostWindow : BackgroundForm {
     protected override void OnFormClosed(FormClosedEventArgs e) {
         if (ticker != null) ticker.Dispose();
         if (connection != null) connection.Dispose();
+        if (devices != null) devices.Dispose();
         if (bridge != null) bridge.Dispose();
         if (tray != null) tray.Remove();
         icons.Dispose();
