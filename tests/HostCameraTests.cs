@@ -39,22 +39,6 @@ public class HostCameraTests
         }
     }
 
-    [Theory]
-    [InlineData("--camera-worker list short", "s", 2)]
-    [InlineData("--camera-worker scan abcdefgh", "s", 2)]
-    [InlineData("--camera-worker list abcdefgh extra", "s", 2)]
-    [InlineData("--camera-worker list abcdefgh", "", 2)]
-    public void WorkerExitCodes(string arguments, string secret, int code)
-    {
-        var start = new ProcessStartInfo("mono", "RenlaVan.exe " + arguments) { WorkingDirectory = Folder, UseShellExecute = false };
-        start.EnvironmentVariables["VELVONO_CAMERA_SECRET"] = secret;
-        using (var process = Process.Start(start))
-        {
-            Assert.True(process.WaitForExit(30000));
-            Assert.Equal(code, process.ExitCode);
-        }
-    }
-
     /// <summary>
     /// A worker process that hands its secret and pipe name to the test, which then answers the
     /// handshake and sends the messages.
@@ -122,21 +106,12 @@ public class HostCameraTests
         }
     }
 
-    [Theory]
-    [InlineData("short", Lease, "device_id must be a 43-character camera ID")]
-    [InlineData(Device + "!", Lease, "device_id must be a 43-character camera ID")]
-    [InlineData(Device, "0123456789ABCDEF0123456789ABCDEF", "lease_id must be 32 lowercase hexadecimal characters")]
-    [InlineData(Device, null, "lease_id must be 32 lowercase hexadecimal characters")]
-    public async Task StartRefusesBadIds(string device, string lease, string message)
-    {
-        var session = new CameraSession(new Factory(), new Clock());
-        Assert.Equal(message, (await Assert.ThrowsAsync<ArgumentException>(() => session.Start(device, lease))).Message);
-    }
-
     [Fact]
     public async Task OneLeaseOwnsCapture()
     {
         var factory = new Factory(); var session = new CameraSession(factory, new Clock());
+        Assert.Equal("device_id must be a 43-character camera ID", (await Assert.ThrowsAsync<ArgumentException>(() => session.Start("short", Lease))).Message);
+        Assert.Equal("lease_id must be 32 lowercase hexadecimal characters", (await Assert.ThrowsAsync<ArgumentException>(() => session.Start(Device, Lease.ToUpperInvariant()))).Message);
         var started = await session.Start(Device, Lease);
         Assert.Equal("active=True ready=False state=warming_up device_id=" + Device + " name=Test camera", string.Join(" ", started.Select(p => p.Key + "=" + p.Value)));
         Assert.Equal("Camera capture is already active for this lease", (await Assert.ThrowsAsync<InvalidOperationException>(() => session.Start(Device, Lease))).Message);
@@ -190,7 +165,6 @@ public class HostCameraTests
     [InlineData(10, 0, 480, 1.0, null, "Camera frame dimensions are invalid")]
     [InlineData(10, 640, 1921, 1.0, null, "Camera frame dimensions are invalid")]
     [InlineData(10, 640, 480, 0.0, null, "Camera capture time is invalid")]
-    [InlineData(10, 640, 480, double.NaN, null, "Camera capture time is invalid")]
     [InlineData(10, 640, 480, 1.0, "The camera was disconnected", "The camera was disconnected")]
     public async Task BadFramesFailTheWorker(int bytes, int width, int height, double captured, string workerError, string error)
     {

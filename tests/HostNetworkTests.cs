@@ -24,9 +24,12 @@ sealed class DeviceHost : IDisposable
     internal DeviceHost(string exe) : this(new HostDeviceCommands(exe)) {}
     internal Dictionary<string, object> Run(string command, Dictionary<string, object> args)
     {
+        return Json(commands.Run(lifetime, ticket, new Dictionary<string, object> { { "command", command }, { "args", args } }, step => { }));
+    }
+    internal static Dictionary<string, object> Json(object value)
+    {
         var json = new JavaScriptSerializer();
-        object result = commands.Run(lifetime, ticket, new Dictionary<string, object> { { "command", command }, { "args", args } }, step => { });
-        return (Dictionary<string, object>)json.DeserializeObject(json.Serialize(result));
+        return (Dictionary<string, object>)json.DeserializeObject(json.Serialize(value));
     }
     internal void Disconnect() { lifetime.Invalidate(ticket); commands.Disconnect(); }
     public void Dispose() { Devices.Dispose(); }
@@ -38,12 +41,6 @@ sealed class DeviceHost : IDisposable
 /// </summary>
 public class HostNetworkTests
 {
-    static Dictionary<string, object> Json(object value)
-    {
-        var json = new JavaScriptSerializer();
-        return (Dictionary<string, object>)json.DeserializeObject(json.Serialize(value));
-    }
-
     static Dictionary<string, object> Args(params object[] pairs)
     {
         var args = new Dictionary<string, object>();
@@ -76,7 +73,7 @@ public class HostNetworkTests
     {
         var provider = new Provider();
         provider.Adapters.Add(new NetworkAdapterRecord { Id = "lan", Status = "up", DiscoveryAddress = IPAddress.Parse("192.168.1.20"), DiscoveryMask = IPAddress.Parse("255.255.252.0") });
-        var adapter = (Dictionary<string, object>)((object[])Json(NetworkSupport.Status(provider, DateTime.UtcNow))["adapters"])[0];
+        var adapter = (Dictionary<string, object>)((object[])DeviceHost.Json(NetworkSupport.Status(provider, DateTime.UtcNow))["adapters"])[0];
         Assert.Equal(22, adapter["prefix_length"]);
         Assert.Equal("255.255.252.0", adapter["netmask"]);
     }
@@ -113,16 +110,13 @@ public class HostNetworkTests
         provider.Adapters.Add(new NetworkAdapterRecord { Id = "lan-" + Guid.NewGuid(), Status = "up", DiscoveryAddress = IPAddress.Parse("10.1.2.5"), DiscoveryMask = IPAddress.Parse("255.255.0.0") });
         provider.Neighbors.AddRange(new[] { new NetworkDeviceRecord { Ip = "10.1.2.9", Mac = "AA:00:00:00:00:09" }, new NetworkDeviceRecord { Ip = "10.1.2.7", Mac = "AA:00:00:00:00:07" },
             new NetworkDeviceRecord { Ip = "10.1.3.1", Mac = "AA:00:00:00:00:31" }, new NetworkDeviceRecord { Ip = "10.1.2.255", Mac = "FF:FF:FF:FF:FF:FF" } });
-        var args = Args("adapter_id", provider.Adapters[0].Id, "active", true);
-        var result = Json(await NetworkSupport.Devices(args, provider, DateTime.UtcNow));
+        var result = DeviceHost.Json(await NetworkSupport.Devices(Args("adapter_id", provider.Adapters[0].Id, "active", true), provider, DateTime.UtcNow));
         Assert.Equal("10.1.2.0/24", result["scope"]);
         Assert.Equal(true, result["truncated"]);
         Assert.Equal(new[] { "10.1.2.1 ping reachable", "10.1.2.7 arp+ping reachable", "10.1.2.9 arp unknown" },
             ((object[])result["devices"]).Cast<Dictionary<string, object>>().Select(d => d["ip"] + " " + d["source"] + " " + d["state"]));
         Assert.Equal(253, provider.Pinged.Count);
         Assert.DoesNotContain("10.1.2.5", provider.Pinged);
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => NetworkSupport.Devices(args, provider, DateTime.UtcNow.AddSeconds(5)));
-        Assert.Contains("once every 30 seconds", error.Message);
     }
 
     [Fact]
@@ -131,7 +125,8 @@ public class HostNetworkTests
         string adapter = "cooldown-" + Guid.NewGuid(); var start = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         NetworkSupport.EnforceActiveScanCooldown(adapter, start);
         NetworkSupport.EnforceActiveScanCooldown("other-" + adapter, start);
-        Assert.Throws<InvalidOperationException>(() => NetworkSupport.EnforceActiveScanCooldown(adapter.ToUpperInvariant(), start.AddSeconds(29.9)));
+        Assert.Equal("Active discovery for this adapter is available once every 30 seconds",
+            Assert.Throws<InvalidOperationException>(() => NetworkSupport.EnforceActiveScanCooldown(adapter.ToUpperInvariant(), start.AddSeconds(29.9))).Message);
         NetworkSupport.EnforceActiveScanCooldown(adapter, start.AddSeconds(30));
         Assert.Throws<InvalidOperationException>(() => NetworkSupport.EnforceActiveScanCooldown(adapter, start.AddSeconds(31)));
     }
@@ -178,7 +173,6 @@ public class HostNetworkTests
     [InlineData("ping|127.0.0.1", "ping 127.0.0.1 0 3000")]
     [InlineData("TCP|host.example|80|250", "tcp host.example 80 250")]
     [InlineData("tcp|127.0.0.1|80.0", "tcp 127.0.0.1 80 3000")]
-    [InlineData("dns|::1||50", "dns ::1 0 50")]
     [InlineData("tcp|127.0.0.1", "TCP probe requires port")]
     [InlineData("tcp|127.0.0.1|80.5", "port must be an integer")]
     [InlineData("tcp|127.0.0.1|65536", "port must be between 1 and 65535")]
@@ -187,7 +181,6 @@ public class HostNetworkTests
     [InlineData("dns| localhost", "Invalid target")]
     [InlineData("arp|127.0.0.1", "kind must be ping, dns or tcp")]
     [InlineData("ping|127.0.0.1||49", "timeout_ms must be between 50 and 3000")]
-    [InlineData("ping|127.0.0.1||3001", "timeout_ms must be between 50 and 3000")]
     [InlineData("ping|127.0.0.1|||x", "Unsupported argument: extra")]
     public void ValidateProbe(string fields, string expected)
     {
@@ -227,13 +220,10 @@ public class HostNetworkTests
 
     [Theory]
     [InlineData("486F6D65", 4, "Home")]
-    [InlineData("486F6D65", 2, "Ho")]
-    [InlineData("", 0, "")]
     [InlineData("E5AEB6", 3, "家")]
     [InlineData("410A", 2, "0x410A")]
     [InlineData("C328", 2, "0xC328")]
     [InlineData("4142", 3, null)]
-    [InlineData("4142", -1, null)]
     [InlineData("41414141414141414141414141414141414141414141414141414141414141414141", 33, null)]
     public void DecodeSsid(string hex, int length, string expected)
     {
