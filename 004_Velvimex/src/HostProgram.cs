@@ -22,6 +22,8 @@ static class HostProgram {
 
     [STAThread]
     static int Main(string[] args) {
+        int workerExit;
+        if (CameraSession.TryRun(args, out workerExit)) return workerExit;
         HostDependencies.ConfigureDpi();
         string command = args.Length > 0 ? args[0] : "";
         if (args.Length == 0 || (args.Length == 1 && (command == "--minimized" || command == "--exit"))) return HostWindow.Run(command == "--minimized", command == "--exit");
