@@ -27,8 +27,14 @@ internal sealed class HostConnection : IDisposable {
     volatile CommandLifetime.Ticket current;
     internal volatile bool Connected;
     internal volatile string LastError;
+    /// <summary>
+    /// Raised when a connection begins a generation: its access point, token and ticket.
+    /// </summary>
+    internal event Action<Velvimex.AccessPoint, string, CommandLifetime.Ticket> Began;
 
     internal HostConnection(HostCommands commands) { this.commands = commands; }
+
+    internal CommandLifetime Lifetime { get { return lifetime; } }
 
     internal void Start() { workers = new HostConnectionWorkers(Socket, () => Task.FromResult(0), Telemetry); }
 
@@ -49,6 +55,8 @@ internal sealed class HostConnection : IDisposable {
                     socket = connection;
                     Connected = true; LastError = null; failures = 0;
                     Console.WriteLine("Connected to " + point);
+                    Action<Velvimex.AccessPoint, string, CommandLifetime.Ticket> began = Began;
+                    if (began != null) began(point, token, ticket);
                     await Receive(connection, ticket);
                     LastError = "The server closed the connection";
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.IO.Pipes;
@@ -6,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Velvimex;
 
@@ -15,14 +17,38 @@ using Velvimex;
 /// account: the Global mutex of HostOperations.MutexName, and a pipe of the same name on which the
 /// running host answers a later start ("show" brings its window forward, "exit" ends it). Named
 /// mutexes do not span processes under Mono, where the pipe alone finds the running host.
+/// The server features: file transfers on each connection generation, the signed update check
+/// (settings in config.json beside the exe), the Builder account panel and the announcements.
 /// </summary>
 internal sealed class HostWindow : BackgroundForm {
     const int TrayCallback = 0x8051;
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     static extern bool Shell_NotifyIconW(uint operation, ref TrayData data);
+    delegate IntPtr HookProc(int code, IntPtr message, IntPtr data);
+    [DllImport("user32.dll", EntryPoint = "SetWindowsHookExW", SetLastError = true)]
+    static extern IntPtr SetWindowsHookEx(int kind, HookProc proc, IntPtr module, uint thread);
+    [DllImport("user32.dll")]
+    static extern bool UnhookWindowsHookEx(IntPtr hook);
+    [DllImport("user32.dll")]
+    static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr message, IntPtr data);
+    [StructLayout(LayoutKind.Sequential)]
+    struct LastInput { public uint Size, Time; }
+    [DllImport("user32.dll")]
+    static extern bool GetLastInputInfo(ref LastInput info);
+    const int KeyboardHook = 13, MouseHook = 14;
+    const long IdleMilliseconds = 2 * 60 * 1000;
 
     readonly string sid, executable, data, pipe;
-    readonly Label status = new Label(), activity = new Label(), detail = new Label();
+    readonly Label status = new Label(), activity = new Label(), detail = new Label(), updating = new Label();
+    readonly LinkLabel whatsNew = new LinkLabel();
+    readonly JavaScriptSerializer json = new JavaScriptSerializer();
+    readonly HookProc keyboard, mouse;
+    IntPtr[] hooks = new IntPtr[0];
+    volatile int input = 1;
+    BuilderAccountPanel account;
+    BuilderNews news;
+    UnifiedUpdate update;
+    HostFileTransfers files;
     System.Threading.Timer ticker;
     readonly TunnelTrayIcons icons;
     TrayRegistration tray;
@@ -93,7 +119,7 @@ internal sealed class HostWindow : BackgroundForm {
     HostWindow(bool quiet, string sid, string executable, string data, string pipe) : base(quiet) {
         this.sid = sid; this.executable = executable; this.data = data; this.pipe = pipe;
         Text = "IXVONIA Builder";
-        ClientSize = new Size(440, 150);
+        ClientSize = new Size(440, 360);
         FormBorderStyle = FormBorderStyle.FixedSingle;
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
@@ -104,7 +130,42 @@ internal sealed class HostWindow : BackgroundForm {
         activity.SetBounds(24, 60, 392, 24);
         detail.SetBounds(24, 92, 392, 44);
         detail.ForeColor = Color.DimGray;
-        Controls.AddRange(new Control[] { status, activity, detail });
+        updating.SetBounds(24, 140, 392, 22);
+        whatsNew.SetBounds(24, 326, 200, 22);
+        whatsNew.Text = "What's new";
+        whatsNew.LinkClicked += delegate { if (news != null) news.Show(); };
+        Controls.AddRange(new Control[] { status, activity, detail, updating, whatsNew });
+        // Low-level hook flags of the last keyboard or mouse input: bit 0 set = injected by software
+        // (a keyboard hook's LLKHF_INJECTED is 0x10).
+        keyboard = (code, message, data) => { if (code >= 0) input = (Marshal.ReadInt32(data, 8) >> 4) & 1; return CallNextHookEx(IntPtr.Zero, code, message, data); };
+        mouse = (code, message, data) => { if (code >= 0) input = Marshal.ReadInt32(data, 12) & 1; return CallNextHookEx(IntPtr.Zero, code, message, data); };
+    }
+
+    /// <summary>
+    /// The host's settings, config.json in the host folder: computer_id (file transfers), update
+    /// (UnifiedUpdate's settings) and update_key (the server's RSA public key in XML). Without the
+    /// file, all are absent.
+    /// </summary>
+    internal static Dictionary<string, object> Settings(string root) {
+        string file = Path.Combine(root, "config.json");
+        return File.Exists(file) ? new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(file)) : new Dictionary<string, object>();
+    }
+
+    /// <summary>
+    /// True after two minutes without keyboard or mouse input.
+    /// </summary>
+    static bool Idle() {
+        LastInput info = new LastInput { Size = (uint)Marshal.SizeOf(typeof(LastInput)) };
+        return GetLastInputInfo(ref info) && unchecked((uint)Environment.TickCount - info.Time) >= IdleMilliseconds;
+    }
+
+    /// <summary>
+    /// The announcements over the data folder, shown at once while one is not acknowledged.
+    /// </summary>
+    internal static BuilderNews Announce(Form owner, string data) {
+        BuilderNews news = new BuilderNews(owner, data);
+        if (news.Pending) news.Show();
+        return news;
     }
 
     protected override void StartBackground() {
@@ -113,8 +174,21 @@ internal sealed class HostWindow : BackgroundForm {
         devices = new HostDeviceCommands(executable);
         devices.AddTo(commands);
         connection = new HostConnection(commands);
+        string root = Path.GetDirectoryName(executable), token = Environment.GetEnvironmentVariable("IXVONIA_BUILDER_TOKEN");
+        string bridgeExe = Path.Combine(Path.GetDirectoryName(root), "Bridge", "current", "SolidWorksBridge.exe");
+        Dictionary<string, object> settings = Settings(root);
+        files = new HostFileTransfers(root, bridgeExe, connection.Lifetime);
+        string computer = BulkTransfers.ComputerId(settings);
+        connection.Began += (point, credential, ticket) => BulkTransfers.Start(point, credential, computer, root, bridgeExe, files, connection.Lifetime, ticket, Console.WriteLine);
         connection.Start();
-        string bridgeExe = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(executable)), "Bridge", "current", "SolidWorksBridge.exe");
+        object key;
+        settings.TryGetValue("update_key", out key);
+        update = new UnifiedUpdate(root, token, settings.ContainsKey("update") ? settings["update"] as Dictionary<string, object> : null, key as string, Idle);
+        hooks = new[] { SetWindowsHookEx(KeyboardHook, keyboard, Marshal.GetHINSTANCE(typeof(HostWindow).Module), 0), SetWindowsHookEx(MouseHook, mouse, Marshal.GetHINSTANCE(typeof(HostWindow).Module), 0) };
+        account = new BuilderAccountPanel(new BuilderAccountLink(token), () => HostOperations.IsPhysical(input)) { Location = new Point(24, 172) };
+        Controls.Add(account);
+        account.Reload();
+        news = Announce(this, data);
         bridge = new BridgeSupervisor(bridgeExe, Path.Combine(data, "status.json"));
         new Thread(Listen) { IsBackground = true, Name = "Host instance pipe" }.Start();
         // A WinForms timer does not tick while a Mono form has never been shown: the ticks are posted.
@@ -134,6 +208,9 @@ internal sealed class HostWindow : BackgroundForm {
         activity.Text = HostConnectionPresentation.Activity(connected, true, connected, false, false, false);
         string error = connection.LastError;
         detail.Text = "Bridge: " + bridge.State + (connected || error == null ? "" : "\r\nLast error: " + error);
+        update.Maybe();
+        Dictionary<string, object> checking = (Dictionary<string, object>)json.DeserializeObject(json.Serialize(update.Status()));
+        updating.Text = "Update: " + checking["state"] + (checking["last"] == null ? "" : " (checked " + DateTime.Parse((string)checking["last"]).ToString("g") + ")");
         int key = (int)state * 8 + phase;
         if (key == shown) return;
         Icon icon = icons.Get(state, phase);
@@ -165,6 +242,9 @@ internal sealed class HostWindow : BackgroundForm {
 
     protected override void OnFormClosed(FormClosedEventArgs e) {
         if (ticker != null) ticker.Dispose();
+        foreach (IntPtr hook in hooks) if (hook != IntPtr.Zero) UnhookWindowsHookEx(hook);
+        if (update != null) update.Dispose();
+        if (news != null) news.Dispose();
         if (connection != null) connection.Dispose();
         if (devices != null) devices.Dispose();
         if (bridge != null) bridge.Dispose();

@@ -368,7 +368,7 @@ function admin(m, p, q, body) {
   if (p === '/admin/fail' && m === 'POST') { faults.push({ prefix: String(b.prefix || '/'), status: +b.status || 503, count: +b.count || 1, retry_after: +b.retry_after || 0 }); return faults; }
   if (p === '/admin/transfers' && m === 'POST') {
     if (!/^[A-Za-z0-9_-]{1,64}$/.test(b.computer || '') || typeof b.path !== 'string') fail(400, 'computer and path are required');
-    const t = { id: newId('t'), computer: b.computer, direction: b.direction === 'to_desktop' ? 'to_desktop' : 'from_desktop', path: b.path, size: null, sha256: null, received: 0, state: 'queued', created_at: now() };
+    const t = { id: crypto.randomBytes(16).toString('hex'), computer: b.computer, direction: b.direction === 'to_desktop' ? 'to_desktop' : 'from_desktop', path: b.path, size: null, sha256: null, received: 0, state: 'queued', created_at: now() };
     if (t.direction === 'to_desktop') { const data = fs.readFileSync(b.source); fs.writeFileSync(file('transfers', t.id + '.bin'), data); t.size = data.length; t.sha256 = sha(data); }
     S.transfers[t.id] = t; return view(t);
   }
