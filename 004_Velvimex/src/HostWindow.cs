@@ -217,7 +217,11 @@ internal sealed class HostWindow : BackgroundForm {
         if (tray.Update(icon, state) || tray.Replace(icon, state)) shown = key;
     }
 
+    /// <summary>
+    /// Brings the window forward with the account link's state read afresh.
+    /// </summary>
     void ShowStatus() {
+        if (account != null) account.Reload();
         Show();
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
         Activate();
