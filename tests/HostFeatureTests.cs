@@ -19,7 +19,8 @@ using Xunit;
 /// transfers (the host run as a user runs it, from its own folder with config.json), the signed update
 /// check, the account panel and the announcements; then the rules the built-in checks leave out.
 /// The update's origin must be https on the default port, so its tests run the stand-in on 443; no
-/// other test uses that port.
+/// other test uses that port. The in-process tests reach the stand-in through AccessPoints, that is
+/// through this process's IXVONIA_BUILDER_URL.
 /// </summary>
 public class HostFeatureTests : IDisposable
 {
