@@ -74,6 +74,7 @@ sealed class BackupServer : IBackupTransport
     public void Dispose() { }
 }
 
+[Collection("Bridge data root")]
 public class BackupTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "backup-" + Guid.NewGuid().ToString("N"));
