@@ -50,6 +50,10 @@ public sealed class CadApartment : ICadSession, IDisposable {
         Initialize(timeoutMs, cancellationGraceMs, sampleIntervalMs, 30000);
     }
 
+    /// <summary>The lane over the one SolidWorks process of this user session.</summary>
+    public CadApartment(Func<ICadSession> factory, int timeoutMs, int cancellationGraceMs, int sampleIntervalMs)
+        : this(factory, CurrentSolidWorksProcess, SolidWorksProcessAlive, timeoutMs, cancellationGraceMs, sampleIntervalMs) { }
+
     public CadApartment(Func<ICadSession> factory, Func<int> processId, Func<int, bool> isProcessAlive, int timeoutMs, int cancellationGraceMs, int sampleIntervalMs) {
         create = factory;
         processIdentity = processId;
@@ -74,7 +78,7 @@ public sealed class CadApartment : ICadSession, IDisposable {
         StartLane();
     }
 
-    private static int CurrentSolidWorksProcess() {
+    internal static int CurrentSolidWorksProcess() {
         var session = Process.GetCurrentProcess().SessionId;
         try {
             // A process is reported only when exactly one SLDWORKS process exists in this user
@@ -84,7 +88,7 @@ public sealed class CadApartment : ICadSession, IDisposable {
         } catch { return 0; }
     }
 
-    private static bool SolidWorksProcessAlive(int pid) {
+    internal static bool SolidWorksProcessAlive(int pid) {
         if (pid == 0) return false;
         try {
             using (var process = Process.GetProcessById(pid))
@@ -426,7 +430,7 @@ public sealed class CadApartment : ICadSession, IDisposable {
             Thread.SetApartmentState(ApartmentState.STA); Thread.Start();
             // The timeout here covers only creating the window handle and the session factory. A
             // fault raised by the factory is rethrown to the constructor's caller.
-            if (!ready.Task.Wait(10000)) throw new InvalidOperationException("SolidWorks COM apartment did not start.");
+            if (!((IAsyncResult)ready.Task).AsyncWaitHandle.WaitOne(10000)) { Stop(); throw new InvalidOperationException("SolidWorks COM apartment did not start."); }
             if (ready.Task.IsFaulted) ready.Task.GetAwaiter().GetResult();
         }
 

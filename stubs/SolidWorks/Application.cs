@@ -13,7 +13,7 @@ using System.Text;
 using SolidWorks.Interop.sldworks;
 
 namespace SolidWorks.StandIn {
-  public sealed class StandInApplication : ISldWorks {
+  public sealed class StandInApplication : ISldWorks, DSldWorksEvents_Event {
     delegate bool EnumProc(IntPtr window, IntPtr param);
     [DllImport("user32.dll")] static extern bool ShowWindow(IntPtr window, int command);
     [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc callback, IntPtr param);
@@ -29,6 +29,18 @@ namespace SolidWorks.StandIn {
     string workingDirectory;
 
     public int ProcessId { get; }
+    bool destroyed;
+
+    public event DSldWorksEvents_ActiveDocChangeNotifyEventHandler ActiveDocChangeNotify;
+    public event DSldWorksEvents_FileOpenNotify2EventHandler FileOpenNotify2;
+    public event DSldWorksEvents_FileCloseNotifyEventHandler FileCloseNotify;
+    public event DSldWorksEvents_DestroyNotifyEventHandler DestroyNotify;
+
+    void Activate(Document doc) {
+      if (doc == active) return;
+      active = doc;
+      ActiveDocChangeNotify?.Invoke();
+    }
 
     StandInApplication(int processId, IntPtr frameWindow, IntPtr view) {
       ProcessId = processId; frame = new FrameWindow { Handle = frameWindow }; View = view;
@@ -54,7 +66,10 @@ namespace SolidWorks.StandIn {
 
     internal void Live() {
       uint owner; GetWindowThreadProcessId(frame.Handle, out owner);
-      if (owner != ProcessId) throw new COMException("The RPC server is unavailable: the SolidWorks process has exited.", unchecked((int)0x800706BA));
+      if (owner == ProcessId) return;
+      // The first call that finds the process gone reports its end once, as SolidWorks does on exit.
+      if (!destroyed) { destroyed = true; DestroyNotify?.Invoke(); }
+      throw new COMException("The RPC server is unavailable: the SolidWorks process has exited.", unchecked((int)0x800706BA));
     }
 
     Document Titled(string title) {
@@ -83,9 +98,10 @@ namespace SolidWorks.StandIn {
         try { doc = Document.Open(this, path); } catch (Exception error) when (error is FormatException || error is IOException) { errors = 1; return null; }
         if (((IModelDoc2)doc).GetType() != type) { errors = 4; return null; }
         documents.Add(doc);
+        FileOpenNotify2?.Invoke(path);
       }
       if (!string.IsNullOrEmpty(configuration) && !doc.ShowConfiguration2(configuration)) warnings = 1;
-      active = doc;
+      Activate(doc);
       return doc;
     }
 
@@ -93,7 +109,7 @@ namespace SolidWorks.StandIn {
       Live();
       Document doc = Titled(title);
       errors = doc == null ? 1 : 0;
-      if (doc != null) active = doc;
+      if (doc != null) Activate(doc);
       return doc;
     }
 
@@ -103,7 +119,8 @@ namespace SolidWorks.StandIn {
       Document doc = Titled(title);
       if (doc == null) return;
       documents.Remove(doc);
-      if (active == doc) active = documents.LastOrDefault();
+      FileCloseNotify?.Invoke(doc.FullPath, 0);
+      if (active == doc) Activate(documents.LastOrDefault());
     }
 
     public object Frame() { Live(); return frame; }

@@ -20,6 +20,19 @@ namespace SolidWorks.Interop.sldworks {
     void SetUserPreferenceToggle(int preference, bool value);
   }
 
+  // The application's events as the bridge's session wires them through EventHooks (by name, on this
+  // contract): the stand-in raises them on the thread that made the change.
+  public delegate int DSldWorksEvents_ActiveDocChangeNotifyEventHandler();
+  public delegate int DSldWorksEvents_FileOpenNotify2EventHandler(string FileName);
+  public delegate int DSldWorksEvents_FileCloseNotifyEventHandler(string FileName, int reason);
+  public delegate int DSldWorksEvents_DestroyNotifyEventHandler();
+  public interface DSldWorksEvents_Event {
+    event DSldWorksEvents_ActiveDocChangeNotifyEventHandler ActiveDocChangeNotify;
+    event DSldWorksEvents_FileOpenNotify2EventHandler FileOpenNotify2;
+    event DSldWorksEvents_FileCloseNotifyEventHandler FileCloseNotify;
+    event DSldWorksEvents_DestroyNotifyEventHandler DestroyNotify;
+  }
+
   public interface IModelDoc2 {
     IModelDocExtension Extension { get; }
     IConfigurationManager ConfigurationManager { get; }
