@@ -145,41 +145,42 @@ public class BridgeProgramTests : IDisposable
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
+            try
+            {
+                // Registered with its capabilities; the heartbeat carries the lane's sample and the backup status.
+                WaitFor(() => Map(Map(server.Admin("GET", "/admin/show?what=agent"))["heartbeat"]).ContainsKey("status"));
+                var agent = Map(server.Admin("GET", "/admin/show?what=agent"));
+                Assert.Equal(new object[] { "solidworks_action" }, List(Map(agent["agent"])["capabilities"]));
+                var telemetry = Map(Map(agent["heartbeat"])["status"]);
+                Assert.Equal("healthy", telemetry["cad_lane_state"]);
+                Assert.Equal("disabled", Map(telemetry["backup"])["state"]);
 
-            // Registered with its capabilities; the heartbeat carries the lane's sample and the backup status.
-            WaitFor(() => Map(Map(server.Admin("GET", "/admin/show?what=agent"))["heartbeat"]).ContainsKey("status"));
-            var agent = Map(server.Admin("GET", "/admin/show?what=agent"));
-            Assert.Equal(new object[] { "solidworks_action" }, List(Map(agent["agent"])["capabilities"]));
-            var telemetry = Map(Map(agent["heartbeat"])["status"]);
-            Assert.Equal("healthy", telemetry["cad_lane_state"]);
-            Assert.Equal("disabled", Map(telemetry["backup"])["state"]);
+                string replay = (string)Map(server.Admin("POST", "/admin/jobs", new { kind = "solidworks_action", payload = new { command = "feature_replay", arguments = new { source_path = "a.sldprt" } } }))["id"];
+                string failing = (string)Map(server.Admin("POST", "/admin/jobs", new { kind = "solidworks_action", payload = new { command = "sketch_entities_missing", arguments = new { name = "Sketch9" } } }))["id"];
+                Func<string, Dictionary<string, object>> job = id => List(server.Admin("GET", "/admin/show?what=jobs")).Select(Map).Single(j => (string)j["id"] == id);
+                WaitFor(() => (string)job(failing)["state"] == "completed");
 
-            string replay = (string)Map(server.Admin("POST", "/admin/jobs", new { kind = "solidworks_action", payload = new { command = "feature_replay", arguments = new { source_path = "a.sldprt" } } }))["id"];
-            string failing = (string)Map(server.Admin("POST", "/admin/jobs", new { kind = "solidworks_action", payload = new { command = "sketch_entities_missing", arguments = new { name = "Sketch9" } } }))["id"];
-            Func<string, Dictionary<string, object>> job = id => List(server.Admin("GET", "/admin/show?what=jobs")).Select(Map).Single(j => (string)j["id"] == id);
-            WaitFor(() => (string)job(failing)["state"] == "completed");
+                var steps = List(Map(Map(Map(job(replay)["completion"])["result"])["history"])["steps"]).Select(Map).ToArray();
+                var artifacts = List(server.Admin("GET", "/admin/show?what=artifacts")).Select(Map).ToArray();
+                Assert.Equal(2, artifacts.Length);
+                Assert.All(artifacts, a => Assert.Equal(replay, a["job_id"]));
+                Assert.Equal(artifacts.Select(a => a["id"]).OrderBy(i => i), steps.Select(s => s["frame_artifact_id"]).OrderBy(i => i));
+                Assert.Equal("failed", job(failing)["status"]);
+                Assert.Equal("No feature named Sketch9.", Map(job(failing)["completion"])["error"]);
 
-            var steps = List(Map(Map(Map(job(replay)["completion"])["result"])["history"])["steps"]).Select(Map).ToArray();
-            var artifacts = List(server.Admin("GET", "/admin/show?what=artifacts")).Select(Map).ToArray();
-            Assert.Equal(2, artifacts.Length);
-            Assert.All(artifacts, a => Assert.Equal(replay, a["job_id"]));
-            Assert.Equal(artifacts.Select(a => a["id"]).OrderBy(i => i), steps.Select(s => s["frame_artifact_id"]).OrderBy(i => i));
-            Assert.Equal("failed", job(failing)["status"]);
-            Assert.Equal("No feature named Sketch9.", Map(job(failing)["completion"])["error"]);
+                // The status file holds the heartbeat's fields for the host.
+                WaitFor(() => Json.Str(Json.Read<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "status.json"))), "last_poll_utc", "") != "");
+                var status = Json.Read<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "status.json")));
+                Assert.Equal("Connected • waiting for jobs", status["state"]);
+                Assert.Null(status["current_job_id"]);
 
-            // The status file holds the heartbeat's fields for the host.
-            WaitFor(() => Json.Str(Json.Read<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "status.json"))), "last_poll_utc", "") != "");
-            var status = Json.Read<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "status.json")));
-            Assert.Equal("Connected • waiting for jobs", status["state"]);
-            Assert.Null(status["current_job_id"]);
-
-            // A second, visible start finds this copy on the pipe, shows its window and ends.
-            Assert.False((bool)window.Invoke(new Func<bool>(() => window.Visible)));
-            using (var second = Bridge("--data \"" + data + "\""))
-                Assert.Equal(0, second.ExitCode);
-            WaitFor(() => (bool)window.Invoke(new Func<bool>(() => window.Visible)), 5);
-
-            window.Invoke(new Action(window.Close));
+                // A second, visible start finds this copy on the pipe, shows its window and ends.
+                Assert.False((bool)window.Invoke(new Func<bool>(() => window.Visible)));
+                using (var second = Bridge("--data \"" + data + "\""))
+                    Assert.Equal(0, second.ExitCode);
+                WaitFor(() => (bool)window.Invoke(new Func<bool>(() => window.Visible)), 5);
+            }
+            finally { WaitFor(() => window != null && window.IsHandleCreated); window.Invoke(new Action(window.Close)); }
             Assert.True(ui.Join(15000));
             Assert.Equal("Disconnected", Json.Read<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "status.json")))["state"]);
         }
@@ -204,7 +205,7 @@ public class BridgeProgramTests : IDisposable
             backup.Step();
             var files = List(server.Admin("GET", "/admin/show?what=files")).Select(Map).ToArray();
             Assert.Equal(new[] { @"X:\proj\a.dwg", @"X:\proj\b.dwg" }, files.Select(f => (string)f["path"]).OrderBy(p => p));
-            Assert.Equal("up to date", backup.Describe());
+            Assert.Null(backup.Status()["last_error"]);
 
             File.WriteAllText(Path.Combine(drive, "proj", "b.dwg"), "changed");
             File.Delete(Path.Combine(drive, "proj", "a.dwg"));

@@ -13,12 +13,14 @@ namespace SybeTo {
     readonly Settings settings;
     readonly Enrollment enrollment;
     readonly Label text=new Label { Dock=DockStyle.Fill, Padding=new Padding(12), Font=new Font(FontFamily.GenericSansSerif,10f) };
-    readonly Timer refresh=new Timer { Interval=1000 };
+    // A thread timer: Mono's WinForms timers do not fire while the main form is hidden.
+    System.Threading.Timer refresh;
     internal CadApartment Lane;
     internal ConnectorWorker Connector;
     internal BackupService Backup;
     internal Func<ICadSession> OpenCad;
     StatusPipe pipe;
+    readonly object gate=new object();
 
     public MainWindow(bool quiet, bool managed) : base(quiet) {
       this.quiet=quiet; this.managed=managed;
@@ -27,10 +29,9 @@ namespace SybeTo {
       try { Wire.Call(new Dictionary<string,object>{{"command",quiet ? "status" : "show_status"}},500); duplicate=true; return; } catch(Exception) { }
       settings=LoadSettings(Paths.Data);
       enrollment=Enrollment.Load(Paths.Data);
-      OpenCad=() => CadSession(settings);
+      OpenCad=() => new CadSession(settings,() => new Archive(Path.Combine(Paths.Data,"frames",Guid.NewGuid().ToString("N"))));
       Text="IXVONIA Builder"; ClientSize=new Size(560,220); StartPosition=FormStartPosition.CenterScreen;
       Controls.Add(text);
-      refresh.Tick+=delegate { Refresh(); };
     }
 
     /// <summary>The folders jobs may read and write: &lt;data&gt;\settings.json as the Settings
@@ -43,13 +44,13 @@ namespace SybeTo {
     }
 
     protected override void SetVisibleCore(bool value) {
-      if(duplicate && value) { if(!IsHandleCreated) CreateHandle(); BeginInvoke(new Action(Close)); return; }
+      if(duplicate && value) { if(!IsHandleCreated) CreateHandle(); BeginInvoke(new Action(Application.ExitThread)); return; }
       base.SetVisibleCore(value);
     }
 
     protected override void StartBackground() {
       if(duplicate) return;
-      Lane=new CadApartment(OpenCad,CadProcess,30*60*1000,5000,1000);
+      Lane=new CadApartment(OpenCad,10*60*1000,10000,1000);
       var jobs=new CadJobs(Lane);
       Connector=new ConnectorWorker(enrollment.Connect(),jobs.Run,Telemetry,Audit,CadJobs.Kinds);
       Backup=new BackupService(enrollment.Connect,new BackupSignals {
@@ -57,12 +58,8 @@ namespace SybeTo {
         Path.Combine(Paths.Data,"backup"),Audit);
       Connector.Start(); Backup.Start();
       pipe=new StatusPipe(Request);
-      refresh.Start(); Refresh();
+      refresh=new System.Threading.Timer(delegate { WriteStatus(); },null,0,1000);
     }
-
-    // The seam to the CAD session until it joins the build.
-    static ICadSession CadSession(Settings settings) { throw new NotSupportedException("The SolidWorks session is not part of this build."); }
-    static int CadProcess() { return 0; }
 
     object Telemetry() {
       var value=Json.Obj(Lane.MonitorSnapshot());
@@ -80,9 +77,14 @@ namespace SybeTo {
       return value;
     }
 
-    new void Refresh() {
-      var status=Status();
-      Json.Atomic(Path.Combine(Paths.Data,"status.json"),status);
+    void WriteStatus() {
+      try { lock(gate) Json.Atomic(Path.Combine(Paths.Data,"status.json"),Status()); } catch(IOException) { } catch(UnauthorizedAccessException) { }
+      // A tick that comes after the window closed has nothing to show.
+      try { BeginInvoke(new Action(ShowText)); } catch(InvalidOperationException) { }
+    }
+
+    void ShowText() {
+      if(!Visible) return;
       text.Text="Server: " + Connector.State + Environment.NewLine
         + "Last error: " + (Connector.LastError ?? "none") + Environment.NewLine
         + "Current job: " + (Connector.CurrentJob ?? "none") + Environment.NewLine
@@ -100,14 +102,14 @@ namespace SybeTo {
 
     void ShowStatus() {
       Show(); if(WindowState==FormWindowState.Minimized) WindowState=FormWindowState.Normal;
-      Activate(); BringToFront();
+      Activate(); BringToFront(); ShowText();
     }
 
     void Audit(string kind, object detail) {
       try {
         string line=Json.Write(new { utc=DateTime.UtcNow.ToString("o"), kind, detail });
         if(enrollment.Token.Length>0) line=line.Replace(enrollment.Token,"[redacted]");
-        lock(refresh) File.AppendAllText(Path.Combine(Paths.Data,"audit.log"),line + Environment.NewLine);
+        lock(gate) File.AppendAllText(Path.Combine(Paths.Data,"audit.log"),line + Environment.NewLine);
       } catch(IOException) { }
     }
 
@@ -118,11 +120,11 @@ namespace SybeTo {
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e) {
-      refresh.Stop();
+      if(refresh!=null) refresh.Dispose();
       if(pipe!=null) pipe.Dispose();
       if(Connector!=null) { Connector.Stop(); try { Connector.RunningTask.Wait(5000); } catch(AggregateException) { } Connector.Dispose(); }
       if(Backup!=null) Backup.Dispose();
-      if(Lane!=null) { try { Json.Atomic(Path.Combine(Paths.Data,"status.json"),Status()); } catch(IOException) { } Lane.Dispose(); }
+      if(Lane!=null) { lock(gate) Json.Atomic(Path.Combine(Paths.Data,"status.json"),Status()); Lane.Dispose(); }
       base.OnFormClosed(e);
     }
   }
