@@ -21,6 +21,7 @@ namespace SybeTo {
     internal Func<ICadSession> OpenCad;
     StatusPipe pipe;
     readonly object gate=new object();
+    bool closed;
 
     public MainWindow(bool quiet, bool managed) : base(quiet) {
       this.quiet=quiet; this.managed=managed;
@@ -78,7 +79,7 @@ namespace SybeTo {
     }
 
     void WriteStatus() {
-      try { lock(gate) Json.Atomic(Path.Combine(Paths.Data,"status.json"),Status()); } catch(IOException) { } catch(UnauthorizedAccessException) { }
+      try { lock(gate) if(!closed) Json.Atomic(Path.Combine(Paths.Data,"status.json"),Status()); } catch(IOException) { } catch(UnauthorizedAccessException) { }
       // A tick that comes after the window closed has nothing to show.
       try { BeginInvoke(new Action(ShowText)); } catch(InvalidOperationException) { }
     }
@@ -122,9 +123,14 @@ namespace SybeTo {
     protected override void OnFormClosed(FormClosedEventArgs e) {
       if(refresh!=null) refresh.Dispose();
       if(pipe!=null) pipe.Dispose();
-      if(Connector!=null) { Connector.Stop(); try { Connector.RunningTask.Wait(5000); } catch(AggregateException) { } Connector.Dispose(); }
-      if(Backup!=null) Backup.Dispose();
-      if(Lane!=null) { lock(gate) Json.Atomic(Path.Combine(Paths.Data,"status.json"),Status()); Lane.Dispose(); }
+      if(Connector!=null) {
+        Connector.Stop(); try { Connector.RunningTask.Wait(5000); } catch(AggregateException) { }
+        Backup.Dispose();
+        // The last status is the stopped one (written before Dispose, which calls Stop again); a
+        // tick still in flight writes nothing after it.
+        lock(gate) { Json.Atomic(Path.Combine(Paths.Data,"status.json"),Status()); closed=true; }
+        Connector.Dispose(); Lane.Dispose();
+      }
       base.OnFormClosed(e);
     }
   }

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace SybeTo {
   /// <summary>The running bridge's pipe Paths.PipeName: one JSON object a line, one request and
@@ -30,26 +29,34 @@ namespace SybeTo {
   /// <summary>The server side of Wire: answers each request with handle's reply on a background
   /// thread; an exception becomes an ok false reply.</summary>
   internal sealed class StatusPipe : IDisposable {
-    readonly CancellationTokenSource stop=new CancellationTokenSource();
+    volatile bool stopping;
     readonly Func<Dictionary<string,object>,Dictionary<string,object>> handle;
-    readonly Task loop;
-    public StatusPipe(Func<Dictionary<string,object>,Dictionary<string,object>> handler) { handle=handler; loop=Task.Run(Serve); }
-    async Task Serve() {
-      while(!stop.IsCancellationRequested) {
+    readonly Thread thread;
+    public StatusPipe(Func<Dictionary<string,object>,Dictionary<string,object>> handler) {
+      handle=handler; thread=new Thread(Serve) { IsBackground=true, Name="Bridge status pipe" }; thread.Start();
+    }
+    void Serve() {
+      while(!stopping) {
         try {
-          using(var pipe=new NamedPipeServerStream(Paths.PipeName,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous)) {
-            await pipe.WaitForConnectionAsync(stop.Token);
+          using(var pipe=new NamedPipeServerStream(Paths.PipeName,PipeDirection.InOut,1)) {
+            pipe.WaitForConnection();
+            if(stopping) return;
             var reader=new StreamReader(pipe,new UTF8Encoding(false)); var writer=new StreamWriter(pipe,new UTF8Encoding(false));
             Dictionary<string,object> reply;
-            try { reply=handle(Json.Read<Dictionary<string,object>>(await reader.ReadLineAsync() ?? "null") ?? new Dictionary<string,object>()); }
+            try { reply=handle(Json.Read<Dictionary<string,object>>(reader.ReadLine() ?? "null") ?? new Dictionary<string,object>()); }
             catch(Exception error) { reply=new Dictionary<string,object>{{"ok",false},{"error",error.Message}}; }
             writer.WriteLine(Json.Write(reply)); writer.Flush();
           }
-        } catch(OperationCanceledException) { return; }
-        catch(IOException) { if(!stop.IsCancellationRequested) await Task.Delay(200); }
+        } catch(IOException) { if(!stopping) Thread.Sleep(200); }
       }
     }
-    public void Dispose() { stop.Cancel(); try { loop.Wait(2000); } catch(AggregateException) { } }
+    /// <summary>A connection of its own wakes the waiting server (Mono does not cancel the
+    /// wait).</summary>
+    public void Dispose() {
+      stopping=true;
+      try { using(var wake=new NamedPipeClientStream(".",Paths.PipeName,PipeDirection.InOut)) wake.Connect(500); } catch(Exception) { }
+      thread.Join(2000);
+    }
   }
 
   /// <summary>How the bridge presents itself: hidden when the desktop host manages it, and how a
