@@ -52,6 +52,7 @@ sealed class ConnectorServer : IConnectorTransport
     public void Dispose() { }
 }
 
+[Collection("bridge data folder")]
 public class ConnectorTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "connector-" + Guid.NewGuid().ToString("N"));

@@ -419,6 +419,7 @@ public sealed class CadApartment : ICadSession, IDisposable {
         private readonly Func<ICadSession> factory;
         private readonly int tickMs;
         private readonly TaskCompletionSource<bool> ready = new TaskCompletionSource<bool>();
+        private volatile bool abandoned;
         public readonly Thread Thread;
         public Control Pump;
         public ApplicationContext Context;
@@ -430,7 +431,7 @@ public sealed class CadApartment : ICadSession, IDisposable {
             Thread.SetApartmentState(ApartmentState.STA); Thread.Start();
             // The timeout here covers only creating the window handle and the session factory. A
             // fault raised by the factory is rethrown to the constructor's caller.
-            if (!((IAsyncResult)ready.Task).AsyncWaitHandle.WaitOne(10000)) { Stop(); throw new InvalidOperationException("SolidWorks COM apartment did not start."); }
+            if (!((IAsyncResult)ready.Task).AsyncWaitHandle.WaitOne(10000)) { abandoned = true; Stop(); throw new InvalidOperationException("SolidWorks COM apartment did not start."); }
             if (ready.Task.IsFaulted) ready.Task.GetAwaiter().GetResult();
         }
 
@@ -448,7 +449,8 @@ public sealed class CadApartment : ICadSession, IDisposable {
                     timer.Tick += (sender, args) => { if (!owner.CommandActive(this)) Sample(); };
                     timer.Start();
                     ready.SetResult(true);
-                    Application.Run(Context);
+                    // A lane whose start timed out ends as soon as its factory returns.
+                    if (!abandoned) Application.Run(Context);
                     timer.Stop(); timer.Dispose();
                     try { Session.Dispose(); } catch { }
                     Pump.Dispose();

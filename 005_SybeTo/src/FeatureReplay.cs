@@ -743,7 +743,8 @@ namespace SybeTo {
         // State is removed both on failure and once the last chunk is delivered. A committed chunk
         // that is not the last keeps its manifest so the next call can continue from next_offset.
         if (!committed || replayComplete) {
-          try { DeleteState(state ?? new ReplayState { ReplayId = request.ReplayId, ReplayDirectory = request.ReplayDirectory }); }
+          // Without a directory the locator never matched this request, so it is not deleted.
+          try { DeleteState(state ?? new ReplayState { ReplayId = request.ReplayDirectory == "" ? null : request.ReplayId, ReplayDirectory = request.ReplayDirectory }); }
           catch (Exception ex) { cleanupFailure = ex; }
         }
         // Frames from a failed or unrestored call are deleted, so callers never receive image
@@ -1163,7 +1164,7 @@ namespace SybeTo {
         if (phase == "finish" || phase == "cancel") {
           if (phase == "finish" && state.NextOffset != state.Items.Count) throw new InvalidOperationException("The build video has not reached its final feature.");
           VerifySourceFiles(state); committed = false;
-          return new { complete = state.NextOffset == state.Items.Count, canceled = true };
+          return new { complete = state.NextOffset == state.Items.Count, canceled = phase == "cancel" };
         }
         string workingDirectory = Path.Combine(state.ReplayDirectory, "video-clips");
         Directory.CreateDirectory(workingDirectory);
@@ -1218,9 +1219,8 @@ namespace SybeTo {
         }
         if (open != null) ExitVideoSketch(open);
         if (open != null && open.GetType() == (int)swDocumentTypes_e.swDocPART) open.FeatureManager.EditRollback((int)swMoveRollbackBarTo_e.swMoveRollbackBarToEnd, "");
-        // Capture is never null here, because an empty range leaves chunkEnd equal to the offset
-        // and the planned item count is at least 1.
-        object video = capture.Finish();
+        // Capture is null only when the chunk is empty (a record at the final offset).
+        object video = capture == null ? null : capture.Finish();
         // The manifest is written before the source check. If the check throws, the committed flag
         // stays true and the whole state is deleted anyway.
         state.NextOffset = chunkEnd; Json.Atomic(ManifestPath(state.ReplayDirectory), state);
@@ -1248,7 +1248,7 @@ namespace SybeTo {
             } finally {
               // Runs last, after the window and documents are restored, so that the replay
               // documents are already closed when their folder is deleted.
-              if (committed || retainsPreparedState) DeleteState(state ?? new ReplayState { ReplayId = request.ReplayId, ReplayDirectory = request.ReplayDirectory });
+              if (committed || retainsPreparedState) DeleteState(state ?? new ReplayState { ReplayId = request.ReplayDirectory == "" ? null : request.ReplayId, ReplayDirectory = request.ReplayDirectory });
             }
           }
         }
