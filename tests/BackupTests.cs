@@ -74,7 +74,7 @@ sealed class BackupServer : IBackupTransport
     public void Dispose() { }
 }
 
-[Collection("Bridge data root")]
+[Collection("bridge data folder")]
 public class BackupTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "backup-" + Guid.NewGuid().ToString("N"));

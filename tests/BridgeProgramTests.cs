@@ -89,7 +89,7 @@ sealed class FakeCad : ICadSession
     public void Dispose() { }
 }
 
-[Collection("Bridge data root")]
+[Collection("bridge data folder")]
 public class BridgeProgramTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "bridge-" + Guid.NewGuid().ToString("N"));
