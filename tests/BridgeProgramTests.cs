@@ -169,10 +169,11 @@ public class BridgeProgramTests : IDisposable
                 Assert.Equal("No feature named Sketch9.", Map(job(failing)["completion"])["error"]);
 
                 // The status file holds the heartbeat's fields for the host.
-                WaitFor(() => Json.Str(Json.Read<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "status.json"))), "last_poll_utc", "") != "");
-                var status = Json.Read<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "status.json")));
-                Assert.Equal("Connected • waiting for jobs", status["state"]);
-                Assert.Null(status["current_job_id"]);
+                Func<Dictionary<string, object>> status = () => Json.Read<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "status.json")));
+                WaitFor(() => Json.Str(status(), "state", "") == "Connected • waiting for jobs");
+                Assert.Null(status()["current_job_id"]);
+                Assert.NotNull(status()["last_poll_utc"]);
+                Assert.Equal("healthy", status()["cad_lane_state"]);
 
                 // A second, visible start finds this copy on the pipe, shows its window and ends.
                 Assert.False((bool)window.Invoke(new Func<bool>(() => window.Visible)));
