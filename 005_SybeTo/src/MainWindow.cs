@@ -9,7 +9,7 @@ namespace SybeTo {
   /// and the file backup, shows their state, keeps the status file &lt;data&gt;\status.json (the
   /// heartbeat's fields, read by the host's BridgeHealthPolicy) and serves the pipe.</summary>
   public sealed class MainWindow : BackgroundForm {
-    readonly bool quiet, managed, duplicate;
+    readonly bool managed, duplicate;
     readonly Settings settings;
     readonly Enrollment enrollment;
     readonly Label text=new Label { Dock=DockStyle.Fill, Padding=new Padding(12), Font=new Font(FontFamily.GenericSansSerif,10f) };
@@ -24,7 +24,7 @@ namespace SybeTo {
     bool closed;
 
     public MainWindow(bool quiet, bool managed) : base(quiet) {
-      this.quiet=quiet; this.managed=managed;
+      this.managed=managed;
       // Mono keeps named mutexes inside one process, so Program's single-instance check cannot see
       // a copy running there; a copy that answers on the pipe is found here instead.
       try { Wire.Call(new Dictionary<string,object>{{"command",quiet ? "status" : "show_status"}},500); duplicate=true; return; } catch(Exception) { }
@@ -44,6 +44,7 @@ namespace SybeTo {
       catch(Exception error) when(!(error is IOException)) { throw new InvalidDataException(file + " is not valid: " + error.Message); }
     }
 
+    /// <summary>A duplicate copy never shows; its message loop ends at once.</summary>
     protected override void SetVisibleCore(bool value) {
       if(duplicate && value) { if(!IsHandleCreated) CreateHandle(); BeginInvoke(new Action(Application.ExitThread)); return; }
       base.SetVisibleCore(value);
