@@ -170,9 +170,8 @@ public class BridgeProgramTests : IDisposable
 
                 // The status file holds the heartbeat's fields for the host.
                 Func<Dictionary<string, object>> status = () => Json.Read<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "status.json")));
-                WaitFor(() => Json.Str(status(), "state", "") == "Connected • waiting for jobs");
+                WaitFor(() => Json.Str(status(), "state", "") == "Connected • waiting for jobs" && Json.Str(status(), "last_poll_utc", "") != "");
                 Assert.Null(status()["current_job_id"]);
-                Assert.NotNull(status()["last_poll_utc"]);
                 Assert.Equal("healthy", status()["cad_lane_state"]);
 
                 // A second, visible start finds this copy on the pipe, shows its window and ends.
