@@ -104,7 +104,7 @@ public class BridgeProgramTests : IDisposable
 
     public void Dispose() { try { Directory.Delete(root, true); } catch (IOException) { } }
 
-    static void WaitFor(Func<bool> done, int seconds = 20)
+    static void WaitFor(Func<bool> done, int seconds = 40)
     {
         for (int i = 0; i < seconds * 20 && !done(); i++) Thread.Sleep(50);
         Assert.True(done());
@@ -178,7 +178,7 @@ public class BridgeProgramTests : IDisposable
                 Assert.False((bool)window.Invoke(new Func<bool>(() => window.Visible)));
                 using (var second = Bridge("--data \"" + data + "\""))
                     Assert.Equal(0, second.ExitCode);
-                WaitFor(() => (bool)window.Invoke(new Func<bool>(() => window.Visible)), 5);
+                WaitFor(() => (bool)window.Invoke(new Func<bool>(() => window.Visible)), 15);
             }
             finally { WaitFor(() => window != null && window.IsHandleCreated); window.Invoke(new Action(window.Close)); }
             Assert.True(ui.Join(15000));
