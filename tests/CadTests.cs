@@ -192,7 +192,8 @@ feature MateGroup Mates
         var record = Video(lane, "record", id);
         Assert.True((bool)record["complete"]);
         Assert.Equal(new[] { "sketch", "feature" }, Items(record["steps"]).Select(step => (string)step["kind"]));
-        var clip = Directory.GetFiles(Path.Combine(root, "video", "video-clips"), "*.avi").Single();
+        var clip = (string)Map(record["video"])["path"];
+        Assert.Equal(Path.Combine(root, "video", "video-clips", "capture-0000.avi"), clip);
         Assert.Equal("RIFF", new string(File.ReadAllBytes(clip).Take(4).Select(b => (char)b).ToArray()));
         // Recording again at the final offset records nothing and keeps the replay for finish.
         Assert.Empty(Items(Video(lane, "record", id, 2)["steps"]));

@@ -202,7 +202,7 @@ namespace SybeTo {
       if (failure != null) throw new IOException("Local screen recording failed: " + failure.Message, failure);
       if (times.Count < 3 || new FileInfo(path).Length > 100L * 1024 * 1024)
         throw new IOException("The local video is incomplete or too large.");
-      return Tuple.Create(path, width, height, Rate, monitor, times.Count, times.ToArray());
+      return new { path, width, height, rate = Rate, monitor, frames = times.Count, times = times.ToArray() };
     }
     /// <summary>
     /// Waits up to 10 seconds for the thread. If it is still running, the file is left in place and
