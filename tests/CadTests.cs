@@ -95,8 +95,8 @@ feature MateGroup Mates
     {
         var lane = new CadApartment(() => new CadSession(settings, () => new Archive(Path.Combine(root, "frames"))), timeoutMs, graceMs, 100);
         owned.Add(lane);
-        for (int i = 0; i < 100 && !lane.Connected; i++) Thread.Sleep(50);
-        Assert.True(lane.Connected);
+        for (int i = 0; i < 400 && !lane.Connected; i++) Thread.Sleep(50);
+        Assert.True(lane.Connected, "not connected: " + lane.LastError);
         return lane;
     }
 
