@@ -66,7 +66,7 @@ public class LocalPiTests : IClassFixture<LocalPiInstall>
                 Process.Start("kill", first.ToString()).WaitForExit();
                 DateTime killed = DateTime.UtcNow;
                 int second = (int)Received(folder, first)["pid"];
-                Assert.InRange((DateTime.UtcNow - killed).TotalSeconds, 10, 20);
+                Assert.InRange((DateTime.UtcNow - killed).TotalSeconds, 10, 40);
                 Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
                 Assert.True(service.WaitForExit(20000));
                 Assert.True(LauncherTests.Gone(second));

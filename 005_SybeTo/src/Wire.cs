@@ -9,12 +9,13 @@ namespace SybeTo {
   /// <summary>The running bridge's pipe Paths.PipeName: one JSON object a line, one request and
   /// its reply per connection. A reply with ok false names its error.</summary>
   public static class Wire {
-    /// <summary>Throws TimeoutException when no copy answers within timeoutMs, InvalidDataException
-    /// for a refused request.</summary>
+    /// <summary>Throws TimeoutException when no copy accepts within timeoutMs or a copy that accepted
+    /// does not answer within timeoutMs (at least 10 s, as a busy copy answers late),
+    /// InvalidDataException for a refused request.</summary>
     public static Dictionary<string,object> Call(Dictionary<string,object> request, int timeoutMs) {
-      var deadline=DateTime.UtcNow.AddMilliseconds(timeoutMs);
       using(var pipe=new NamedPipeClientStream(".",Paths.PipeName,PipeDirection.InOut)) {
         pipe.Connect(timeoutMs);
+        var deadline=DateTime.UtcNow.AddMilliseconds(Math.Max(timeoutMs,10000));
         var reader=new StreamReader(pipe,new UTF8Encoding(false)); var writer=new StreamWriter(pipe,new UTF8Encoding(false));
         writer.WriteLine(Json.Write(request)); writer.Flush();
         var line=reader.ReadLineAsync();
