@@ -50,20 +50,9 @@ public class HostFeatureTests : IDisposable
         try { Directory.Delete(temp, true); } catch (IOException) { }
     }
 
-    static int FreePort()
-    {
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    static int FreePort() { return HostProgramTests.FreePort(); }
 
-    static void WaitFor(Func<bool> condition, int seconds, string what)
-    {
-        for (DateTime end = DateTime.UtcNow.AddSeconds(seconds); !condition(); Thread.Sleep(200))
-            Assert.True(DateTime.UtcNow < end, "Timed out waiting for " + what);
-    }
+    static void WaitFor(Func<bool> condition, int seconds, string what) { HostProgramTests.WaitFor(condition, seconds, what); }
 
     static string Digest(byte[] data)
     {

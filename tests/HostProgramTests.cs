@@ -33,7 +33,7 @@ public class HostProgramTests : IDisposable
         try { Directory.Delete(temp, true); } catch (IOException) { }
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -42,7 +42,7 @@ public class HostProgramTests : IDisposable
         return port;
     }
 
-    static void WaitFor(Func<bool> condition, int seconds, string what)
+    internal static void WaitFor(Func<bool> condition, int seconds, string what)
     {
         for (DateTime end = DateTime.UtcNow.AddSeconds(seconds); !condition(); Thread.Sleep(200))
             Assert.True(DateTime.UtcNow < end, "Timed out waiting for " + what);
