@@ -77,18 +77,7 @@ public class HostFeatureTests : IDisposable
     {
         plain = FreePort();
         secure = update ? 443 : FreePort();
-        ProcessStartInfo start = new ProcessStartInfo("node", "\"" + Path.GetFullPath(Path.Combine(Folder, "..", "..", "..", "..", "stubs", "server", "server.js")) + "\"");
-        start.EnvironmentVariables["STUB_SERVER_PORT"] = plain.ToString();
-        start.EnvironmentVariables["STUB_SERVER_TLS_PORT"] = secure.ToString();
-        start.EnvironmentVariables["STUB_SERVER_DATA"] = Path.Combine(temp, "server");
-        start.EnvironmentVariables["STUB_SERVER_TOKEN"] = "test-token";
-        Process server = Launch(start);
-        using (ManualResetEventSlim ready = new ManualResetEventSlim())
-        {
-            server.OutputDataReceived += delegate(object sender, DataReceivedEventArgs line) { if (line.Data != null && line.Data.StartsWith("stand-in server:")) ready.Set(); };
-            server.BeginOutputReadLine();
-            Assert.True(ready.Wait(60000), "The server stand-in did not start");
-        }
+        HostProgramTests.StartServer(Launch, plain, secure, Path.Combine(temp, "server"));
         key = File.ReadAllText(Path.Combine(temp, "server", "update-key.xml")).Trim();
         Environment.SetEnvironmentVariable("IXVONIA_BUILDER_URL", Url);
     }

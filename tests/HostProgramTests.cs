@@ -89,21 +89,27 @@ public class HostProgramTests : IDisposable
         return process.ExitCode;
     }
 
-    void StartServer()
+    void StartServer() { server = StartServer(Launch, plain, secure, Path.Combine(temp, "server")); }
+
+    /// <summary>
+    /// The server stand-in (stubs/server/server.js) on the given ports with its own data folder, once it listens.
+    /// </summary>
+    internal static Process StartServer(Func<ProcessStartInfo, Process> launch, int plain, int secure, string data)
     {
         string script = Path.GetFullPath(Path.Combine(Folder, "..", "..", "..", "..", "stubs", "server", "server.js"));
         ProcessStartInfo start = new ProcessStartInfo("node", "\"" + script + "\"");
         start.EnvironmentVariables["STUB_SERVER_PORT"] = plain.ToString();
         start.EnvironmentVariables["STUB_SERVER_TLS_PORT"] = secure.ToString();
-        start.EnvironmentVariables["STUB_SERVER_DATA"] = Path.Combine(temp, "server");
+        start.EnvironmentVariables["STUB_SERVER_DATA"] = data;
         start.EnvironmentVariables["STUB_SERVER_TOKEN"] = "test-token";
-        server = Launch(start);
+        Process server = launch(start);
         using (ManualResetEventSlim ready = new ManualResetEventSlim())
         {
             server.OutputDataReceived += delegate(object sender, DataReceivedEventArgs line) { if (line.Data != null && line.Data.StartsWith("stand-in server:")) ready.Set(); };
             server.BeginOutputReadLine();
             Assert.True(ready.Wait(60000), "The server stand-in did not start");
         }
+        return server;
     }
 
     void StopServer()
