@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 
 namespace SybeTo {
     /// <summary>
@@ -102,10 +101,6 @@ namespace SybeTo {
         /// <summary>
         /// Lowercase hex SHA-256 of the file, read with full sharing so a file in use is not locked.
         /// </summary>
-        public static string Digest(string path) {
-            using (FileStream input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (SHA256 sha = SHA256.Create())
-                return BackupChunker.Hex(sha.ComputeHash(input));
-        }
+        public static string Digest(string path) { return FeatureReplay.SharedDigest(path); }
     }
 }

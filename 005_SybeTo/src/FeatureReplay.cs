@@ -298,7 +298,7 @@ namespace SybeTo {
     /// The file is opened with shared read, write and delete, so hashing works while SolidWorks
     /// holds the file open.
     /// </summary>
-    static string SharedDigest(string path) {
+    internal static string SharedDigest(string path) {
       using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
       using (var hash = SHA256.Create()) return BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
     }
