@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -9,9 +10,9 @@ using System.Threading.Tasks;
 using Xunit;
 
 /// <summary>
-/// The host's camera commands: the real worker process (no camera and no Media Foundation here),
-/// the parent side of the pipe against a test worker process, and CameraSession's rules with a
-/// test clock and worker.
+/// The host's camera commands: capture through the real worker process and the Media Foundation
+/// stand-in (stubs/win32: one camera of moving frames), the parent side of the pipe against a test
+/// worker process, and CameraSession's rules with a test clock and worker.
 /// </summary>
 public class HostCameraTests
 {
@@ -26,16 +27,28 @@ public class HostCameraTests
     }
 
     [Fact]
-    public void ListAndStartReportMediaFoundationUnavailable()
+    public void CaptureThroughTheHostProgramWithTheStandInCamera()
     {
         using (var host = new DeviceHost(Path.Combine(Folder, "RenlaVan.exe")))
         {
-            Assert.Equal("Media Foundation is unavailable on this computer", Assert.Throws<InvalidOperationException>(() => host.Run("camera_list", null)).Message);
-            var start = Assert.Throws<InvalidOperationException>(() => host.Run("camera_start", Args("device_id", Device, "lease_id", Lease)));
-            Assert.Equal("Media Foundation is unavailable on this computer", start.Message);
-            Assert.Equal("active=False ready=False state=error error=Media Foundation is unavailable on this computer", string.Join(" ", host.Run("camera_status", null).Select(p => p.Key + "=" + p.Value)));
-            Assert.Throws<ArgumentException>(() => host.Run("camera_start", Args("device_id", Device)));
+            var device = (Dictionary<string, object>)((object[])host.Run("camera_list", null)["devices"]).Single();
+            string id = (string)device["id"];
+            Assert.Equal("Stand-in Camera 43", device["name"] + " " + id.Length);
+            var started = host.Run("camera_start", Args("device_id", id, "lease_id", Lease));
+            Assert.Equal("active=True ready=False state=warming_up device_id=" + id + " name=Stand-in Camera", string.Join(" ", started.Select(p => p.Key + "=" + p.Value)));
+            Dictionary<string, object> first = null;
+            for (int i = 0; i < 50 && (string)(first = host.Run("camera_frame", Args("lease_id", Lease)))["state"] != "active"; i++) Thread.Sleep(100);
+            Assert.Equal(true, first["ready"]);
+            double now = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+            Assert.InRange(Convert.ToDouble(first["captured_at"]), now - 10, now + 1);
+            using (var image = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)first["jpeg"]))))
+                Assert.Equal(first["width"] + "x" + first["height"], image.Width + "x" + image.Height);
+            Thread.Sleep(300);
+            Assert.NotEqual(first["jpeg"], host.Run("camera_frame", Args("lease_id", Lease))["jpeg"]);
+            Assert.Equal("Another camera lease owns capture", Assert.Throws<InvalidOperationException>(() => host.Run("camera_frame", Args("lease_id", Other))).Message);
             Assert.Equal("Unsupported argument: jpeg", Assert.Throws<ArgumentException>(() => host.Run("camera_frame", Args("lease_id", Lease, "jpeg", "x"))).Message);
+            Assert.Equal("stopped=True active=False state=inactive", string.Join(" ", host.Run("camera_stop", Args("lease_id", Lease)).Select(p => p.Key + "=" + p.Value)));
+            Assert.Equal("active=False ready=False state=inactive", string.Join(" ", host.Run("camera_status", null).Select(p => p.Key + "=" + p.Value)));
         }
     }
 

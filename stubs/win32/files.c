@@ -80,7 +80,7 @@ static void fill_times(const struct stat *st, FILETIME *created, FILETIME *acces
     *created = filetime(st->st_ctim); *accessed = filetime(st->st_atim); *written = filetime(st->st_mtim);
 }
 
-static void wide_name(WCHAR *out, int room, const char *text)
+void wide_name(WCHAR *out, int room, const char *text)
 {
     int o = 0;
     const unsigned char *s = (const unsigned char *)text;

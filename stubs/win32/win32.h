@@ -29,6 +29,8 @@ BOOL handle_close(HANDLE handle);
 
 /* UTF-16 (Windows) to a malloc'd UTF-8 string; NULL stays NULL. */
 char *utf8_from_wide(const WCHAR *text);
+/* UTF-8 text as UTF-16 in out, at most room WCHARs with the closing NUL (in files.c). */
+void wide_name(WCHAR *out, int room, const char *text);
 
 /* A Windows path as a Linux path (malloc'd): "X:\a\b" and "\\?\X:\a\b" become "<folder>/a/b", where the
    folder is the setting WIN32_DRIVE_X (an environment variable per drive letter); any other path keeps its
