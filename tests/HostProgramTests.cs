@@ -65,6 +65,7 @@ public class HostProgramTests : IDisposable
         ProcessStartInfo start = new ProcessStartInfo("mono", "RenlaVan.exe " + arguments) { WorkingDirectory = Folder };
         start.EnvironmentVariables["TMPDIR"] = temp;
         start.EnvironmentVariables["WIN32_TRAY"] = Path.Combine(temp, "tray");
+        start.EnvironmentVariables["WIN32_AUDIO"] = Path.Combine(temp, "audio");
         start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(temp, "data");
         start.EnvironmentVariables["IXVONIA_BUILDER_URL"] = connect ? "https://127.0.0.1:" + secure : "";
         start.EnvironmentVariables["IXVONIA_BUILDER_TOKEN"] = "test-token";
@@ -170,11 +171,15 @@ public class HostProgramTests : IDisposable
     public void StartShowsTheWindowRegistersTheTrayIconAndALaterStartBringsItForward()
     {
         Process visible = Host("");
-        WaitFor(() => Icon(visible) != null, 60, "the tray icon");
+        // The icon is added, then set to version 4.
+        WaitFor(() => Icon(visible) != null && Icon(visible).Contains(" version=4 "), 60, "the tray icon");
         string icon = Icon(visible);
         Assert.Contains("callback=0x8051 version=4 flags=0xa7", icon);
         Assert.EndsWith("tip=IXVONIA Builder: Connecting...", icon);
         WaitFor(() => host::Native.IsWindowVisible(Window(icon)), 30, "the status window");
+        // A key press reaches the host's low-level hooks; the host still ends on --exit.
+        Thread.Sleep(1000);
+        Process.Start("xdotool", "key shift").WaitForExit();
         Assert.Equal(0, Again("--exit"));
         Assert.True(visible.WaitForExit(30000), "The host did not exit");
         Assert.Null(Icon(visible));
@@ -203,7 +208,7 @@ public class HostProgramTests : IDisposable
         WaitFor(() => Tip(running) == "IXVONIA Builder: Connecting...", 30, "Connecting... after the server stopped");
         StartServer();
         WaitFor(() => Tip(running) == "IXVONIA Builder: Connected", 60, "Connected after the server returned");
-        Assert.Equal(false, Result(Send("audio_get", null))["available"]);
+        Assert.Equal(true, Result(Send("audio_get", null))["available"]);
     }
 
     [Fact]
@@ -213,12 +218,8 @@ public class HostProgramTests : IDisposable
         Process running = Host("--minimized", true);
         WaitFor(() => Tip(running) == "IXVONIA Builder: Connected", 60, "Connected");
 
-        // Core Audio is a COM component that Mono cannot activate: get reports it, set fails.
-        Dictionary<string, object> audio = Result(Send("audio_get", null));
-        Assert.Equal(false, audio["available"]);
-        Assert.Contains("ole32", (string)audio["unavailable_reason"]);
-        Assert.StartsWith("Audio output is unavailable: ", Error(Send("audio_set", new { volume = 50 })));
-
+        Assert.Equal("text is required", Error(Send("clipboard_set", new { })));
+        Assert.Equal("Unsupported argument: txt", Error(Send("clipboard_set", new { txt = 1 })));
         Assert.Equal(20, Result(Send("clipboard_set", new { text = "copied by the server" }))["written"]);
         Assert.Equal("copied by the server", Result(Send("clipboard_get", null))["text"]);
 
@@ -239,6 +240,17 @@ public class HostProgramTests : IDisposable
 
         Assert.Equal("Unknown command: volume_up", Error(Send("volume_up", null)));
         Assert.Equal("Unsupported argument: loud", Error(Send("audio_set", new { loud = true })));
+    }
+
+    [Fact]
+    public void AudioSetIsWhatTheNextGetReads()
+    {
+        StartServer();
+        Process running = Host("--minimized", true);
+        WaitFor(() => Tip(running) == "IXVONIA Builder: Connected", 60, "Connected");
+        Assert.Equal("available=True volume=35 mute=True unavailable_reason=", string.Join(" ", Result(Send("audio_set", new { volume = 35, mute = true })).Select(p => p.Key + "=" + p.Value)));
+        Assert.Equal("available=True volume=35 mute=True unavailable_reason=", string.Join(" ", Result(Send("audio_get", null)).Select(p => p.Key + "=" + p.Value)));
+        Assert.Equal("volume must be 0 through 100", Error(Send("audio_set", new { volume = 400 })));
     }
 
     [Fact]

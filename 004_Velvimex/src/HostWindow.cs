@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.IO.Pipes;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
@@ -170,7 +172,8 @@ internal sealed class HostWindow : BackgroundForm {
 
     protected override void StartBackground() {
         tray = new TrayRegistration(TrayRegistration.IdentityFor(sid, executable), Handle, TrayCallback, Shell_NotifyIconW);
-        HostCommands commands = HostCommands.Support(action => Invoke(action));
+        // Mono's Invoke wraps the handler's exception (.NET's does not): the handler's own one is the reply.
+        HostCommands commands = HostCommands.Support(action => { try { return Invoke(action); } catch (TargetInvocationException error) { ExceptionDispatchInfo.Capture(error.InnerException).Throw(); throw; } });
         devices = new HostDeviceCommands(executable);
         devices.AddTo(commands);
         connection = new HostConnection(commands);

@@ -5,11 +5,14 @@
    from a device whose name contains the setting WIN32_INJECTED_INPUT (default "XTEST": the X server's
    devices for input that programs synthesize, as SendInput does on Windows). Xvfb has no other devices:
    there, WIN32_INJECTED_INPUT=none lets XTest input (xdotool) stand for the keyboard and mouse at the PC.
-   Without a display the hooks are registered and never called. */
+   Without a display the hooks are registered and never called. The thread ends when the last hook is
+   removed (Mono waits at exit for a thread that has called into it), and the next hook starts another. */
 #include <dlfcn.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 #include "win32.h"
 
 typedef intptr_t (*HOOKPROC)(int code, uintptr_t message, intptr_t data);
@@ -23,8 +26,14 @@ typedef struct { int type; unsigned long serial; int send_event; void *display; 
     unsigned long time; int deviceid, sourceid, detail; } XI_RAW;
 enum { KEYBOARD_LL = 13, MOUSE_LL = 14, GENERIC_EVENT = 35, RAW_KEY_PRESS = 13, RAW_BUTTON_PRESS = 15 };
 
-static struct { pthread_mutex_t lock; pthread_once_t once; int kind[16]; HOOKPROC proc[16]; } hooks = {
-    PTHREAD_MUTEX_INITIALIZER, PTHREAD_ONCE_INIT };
+static struct { pthread_mutex_t lock; int running, wake[2], kind[16]; HOOKPROC proc[16]; } hooks = {
+    PTHREAD_MUTEX_INITIALIZER };
+
+static int any_hook(void)
+{
+    for (int i = 0; i < 16; i++) if (hooks.proc[i]) return 1;
+    return 0;
+}
 
 static void call_hooks(int kind, void *data)
 {
@@ -44,11 +53,27 @@ static void *watch(void *display)
     void (*free_data)(void *, X_COOKIE *) = (void (*)(void *, X_COOKIE *))dlsym(x11, "XFreeEventData");
     XI_DEVICE *(*query)(void *, int, int *) = (XI_DEVICE *(*)(void *, int, int *))dlsym(xi, "XIQueryDevice");
     void (*free_devices)(XI_DEVICE *) = (void (*)(XI_DEVICE *))dlsym(xi, "XIFreeDeviceInfo");
+    int (*pending)(void *) = (int (*)(void *))dlsym(x11, "XPending");
+    int (*connection)(void *) = (int (*)(void *))dlsym(x11, "XConnectionNumber");
+    int (*close_display)(void *) = (int (*)(void *))dlsym(x11, "XCloseDisplay");
     const char *injected = getenv("WIN32_INJECTED_INPUT");
     long event[24];
     if (!injected || !*injected) injected = "XTEST";
     for (;;) {
         X_COOKIE *cookie = (X_COOKIE *)event;
+        if (!pending(display)) {
+            struct pollfd wait[2] = { { connection(display), POLLIN, 0 }, { hooks.wake[0], POLLIN, 0 } };
+            char drained;
+            poll(wait, 2, -1);
+            if (wait[1].revents && read(hooks.wake[0], &drained, 1) >= 0) {
+                pthread_mutex_lock(&hooks.lock);
+                int stop = !any_hook();
+                if (stop) { hooks.running = 0; close(hooks.wake[0]); close(hooks.wake[1]); }
+                pthread_mutex_unlock(&hooks.lock);
+                if (stop) break;
+            }
+            continue;
+        }
         next(display, event);
         if (cookie->type != GENERIC_EVENT || !get_data(display, cookie)) continue;
         XI_RAW *raw = (XI_RAW *)cookie->data;
@@ -65,10 +90,12 @@ static void *watch(void *display)
         }
         free_data(display, cookie);
     }
+    close_display(display);
     return NULL;
 }
 
-/* Opens its own display connection and selects the raw presses of all master devices on the root. */
+/* Opens its own display connection and selects the raw presses of all master devices on the root; called
+   under the lock. */
 static void start(void)
 {
     void *x11 = dlopen("libX11.so.6", RTLD_NOW), *xi = dlopen("libXi.so.6", RTLD_NOW), *display;
@@ -88,14 +115,15 @@ static void start(void)
     mask[RAW_BUTTON_PRESS >> 3] |= 1 << (RAW_BUTTON_PRESS & 7);
     select_events(display, root(display), &select, 1);
     flush(display);
-    if (pthread_create(&thread, NULL, watch, display) == 0) pthread_detach(thread);
+    if (pipe(hooks.wake) != 0) return;
+    if (pthread_create(&thread, NULL, watch, display) == 0) { pthread_detach(thread); hooks.running = 1; }
 }
 
 EXPORT HANDLE SetWindowsHookExW(int kind, HOOKPROC proc, HANDLE module, DWORD thread)
 {
     if ((kind != KEYBOARD_LL && kind != MOUSE_LL) || !proc || thread) { win_error(87); return NULL; }
-    pthread_once(&hooks.once, start);
     pthread_mutex_lock(&hooks.lock);
+    if (!hooks.running) start();
     for (int i = 0; i < 16; i++)
         if (!hooks.proc[i]) {
             hooks.kind[i] = kind; hooks.proc[i] = proc;
@@ -114,6 +142,7 @@ EXPORT BOOL UnhookWindowsHookEx(HANDLE hook)
     pthread_mutex_lock(&hooks.lock);
     found = i >= 0 && i < 16 && hooks.proc[i];
     if (found) hooks.proc[i] = NULL;
+    if (found && hooks.running && !any_hook()) write(hooks.wake[1], "", 1);
     pthread_mutex_unlock(&hooks.lock);
     if (!found) win_error(1404);
     return found;
