@@ -12,12 +12,10 @@
 #include <unistd.h>
 #include "win32.h"
 
-typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } GUID;
 typedef struct { void **vtable; int refs; const GUID *iid; } Object;
 enum { E_NOTIMPL = 0x80004001, E_NOINTERFACE = 0x80004002, E_POINTER = 0x80004003, E_INVALIDARG = 0x80070057,
     NOT_FOUND = 0x80070490, CLASS_NOT_REGISTERED = 0x80040154 };
 
-static const GUID unknown_iid = { 0, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
 static const GUID enumerator_clsid = { 0xBCDE0395, 0xE52F, 0x467C, { 0x8E, 0x3D, 0xC4, 0x57, 0x92, 0x91, 0x69, 0x2E } };
 static const GUID enumerator_iid = { 0xA95664D2, 0x9614, 0x4F35, { 0xA7, 0x46, 0xDE, 0x8D, 0xB6, 0x36, 0x17, 0xE6 } };
 static const GUID device_iid = { 0xD666063F, 0x1587, 0x4E43, { 0x81, 0xF1, 0xB9, 0x48, 0xE8, 0x07, 0x36, 0x3F } };
@@ -57,7 +55,7 @@ static int32_t query(Object *self, const GUID *iid, void **out)
 {
     if (!out) return E_POINTER;
     *out = NULL;
-    if (memcmp(iid, &unknown_iid, sizeof *iid) && memcmp(iid, self->iid, sizeof *iid)) return E_NOINTERFACE;
+    if (memcmp(iid, &IID_IUnknown, sizeof *iid) && memcmp(iid, self->iid, sizeof *iid)) return E_NOINTERFACE;
     __atomic_add_fetch(&self->refs, 1, __ATOMIC_SEQ_CST);
     *out = self;
     return 0;

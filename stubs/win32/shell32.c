@@ -17,7 +17,7 @@
 typedef struct {
     uint32_t size; HANDLE window; uint32_t id, flags, callback; HANDLE icon;
     WCHAR tip[128]; uint32_t state, state_mask; WCHAR info[256]; uint32_t version;
-    WCHAR info_title[64]; uint32_t info_flags; struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } guid; HANDLE balloon_icon;
+    WCHAR info_title[64]; uint32_t info_flags; GUID guid; HANDLE balloon_icon;
 } NOTIFYICONDATAW;
 
 enum { NIM_ADD, NIM_MODIFY, NIM_DELETE, NIM_SETFOCUS, NIM_SETVERSION };

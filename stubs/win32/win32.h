@@ -17,6 +17,10 @@ typedef uint16_t WCHAR;
 /* Mono reads errno as the Windows error code for Marshal.GetLastWin32Error (SetLastError=true). */
 static inline void win_error(DWORD code) { errno = (int)code; }
 
+/* A COM interface or class id, and the id of IUnknown (for the stand-ins' COM objects). */
+typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } GUID;
+static const GUID IID_IUnknown = { 0, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+
 /* Kinds of object a stand-in handle can hold. */
 enum { H_JOB = 1, H_PROCESS, H_THREAD, H_FILE, H_FIND, H_OTHER };
 
