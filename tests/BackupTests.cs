@@ -412,10 +412,15 @@ public class BackupTests : IDisposable
         using (var index = new BackupIndex(state))
         {
             index.Load("r1");
+            // A path of two characters, as a file at a Unix root has.
+            index.Put("/d", 5, 50, null, null);
             index.Put(@"C:\a.txt", 1, 10, null, null);
             index.Put(@"C:\b.txt", 2, 20, BackupChunker.EmptySha256, new[] { BackupChunker.EmptySha256 });
             index.Remove(@"C:\a.txt");
             index.Put(@"C:\B.TXT", 3, 30, null, null);
+            var written = new List<string>();
+            index.ForEachLive((path, e) => written.Add(path));
+            Assert.Equal(new[] { "/d", @"C:\B.TXT" }, written.ToArray());
             index.Flush();
         }
         // A torn last line from a crash is skipped.
@@ -424,16 +429,16 @@ public class BackupTests : IDisposable
         {
             index.Load("r1");
             Assert.False(index.Dropped);
-            Assert.Equal(1, index.Count);
+            Assert.Equal(2, index.Count);
             BackupIndex.Entry entry;
             Assert.True(index.TryGet(index.Key(@"c:\b.txt"), out entry));
             Assert.Equal(3, entry.Size);
             index.Compact();
             var live = new List<string>();
             index.ForEachLive((path, e) => live.Add(path + "=" + e.Size));
-            Assert.Equal(new[] { @"C:\B.TXT=3" }, live.ToArray());
+            Assert.Equal(new[] { "/d=5", @"C:\B.TXT=3" }, live.ToArray());
         }
-        Assert.Equal(2, File.ReadAllLines(Path.Combine(state, "index.tsv")).Length);
+        Assert.Equal(3, File.ReadAllLines(Path.Combine(state, "index.tsv")).Length);
         Assert.Single(File.ReadAllLines(Path.Combine(state, "journal.tsv")));
         using (var index = new BackupIndex(state))
         {

@@ -150,7 +150,7 @@ namespace SybeTo
             string[] columns = line.Split('\t');
             // Every record must end with a "$" column, so a line cut off by a crash fails to parse
             // and is skipped.
-            if (columns.Length < 3 || columns[columns.Length - 1] != "$" || columns[1].Length < 3) return false;
+            if (columns.Length < 3 || columns[columns.Length - 1] != "$" || columns[1].Length == 0) return false;
             if (columns[0] == "-" && columns.Length == 3)
             {
                 record.Op = '-'; record.Path = columns[1]; record.Line = line;

@@ -322,13 +322,14 @@ namespace SybeTo
         {
             Stop();
             // Shared token sources and the transport are disposed only once Run has finished,
-            // because a running loop still uses them.
+            // because a running loop still uses them; a running loop has them disposed when it ends.
             if (!IsRunning)
             {
                 lifetime.Dispose();
                 polling.Dispose();
                 api.Dispose();
             }
+            else RunningTask.ContinueWith(delegate { lifetime.Dispose(); polling.Dispose(); api.Dispose(); });
         }
     }
 }
