@@ -22,11 +22,11 @@ internal sealed class UnifiedUpdate : System.IDisposable
         next = System.DateTime.UtcNow.AddHours(1);
         System.Threading.Tasks.Task.Run(() =>
         {
-            // A cancellation from Dispose leaves the state "paused" without moving the schedule;
-            // any other failure retries after 15 minutes instead of the hour set above. The slot
-            // is always released.
+            // A cancellation from Dispose, or the failure of the request it aborts, leaves the state
+            // "paused" without moving the schedule; any other failure retries after 15 minutes
+            // instead of the hour set above. The slot is always released.
             try { Check(); }
-            catch (System.OperationCanceledException) { state = "paused"; }
+            catch (System.Exception error) when (error is System.OperationCanceledException || stopped.IsCancellationRequested) { state = "paused"; }
             catch (System.Exception) { state = "verification_failed"; next = System.DateTime.UtcNow.AddMinutes(15); }
             finally { System.Threading.Interlocked.Exchange(ref active, 0); }
         });
