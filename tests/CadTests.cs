@@ -39,6 +39,19 @@ feature Cut Pocket
 feature Fillet Round
 feature Chamfer Edge suppressed
 feature Shell Hollow
+  sketch Sketch3
+    line 0 0 100 0
+    line 100 0 100 60
+    line 100 60 0 60
+    spline 0 60 0 0
+    line 10 10 50 10
+    line 50 10 50 50
+    line 50 50 10 50
+    line 10 50 10 10
+    line 20 20 30 20
+    line 30 20 30 30
+    line 30 30 20 30
+    line 20 30 20 20
 feature Cut Trial
   sketch Sketch2
     line 10 0 0 0
@@ -219,6 +232,8 @@ feature MateGroup Mates
         Assert.Equal(6000.0, Convert.ToDouble(contours[0]["area"]), 6);
         Assert.Equal(2, Items(inventory["inner_contours"]).Count);
         Assert.True((bool)inventory["saved"]);
+        // The outer profile of Sketch3 has a spline, so the depth of the hole and its island is unknown.
+        Assert.Empty(Items(Inventory(lane, "Sketch3")["inner_contours"]));
     }
 
     [Fact]

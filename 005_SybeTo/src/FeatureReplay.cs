@@ -740,9 +740,10 @@ namespace SybeTo {
         catch (Exception ex) { restoreFailure = ex; }
         try { VerifyOpenDocuments(sw, openDocumentsBefore); } catch (Exception ex) { restoreFailure = ex; }
         bool replayComplete = state != null && state.NextOffset == state.Items.Count;
-        // State is removed both on failure and once the last chunk is delivered. A committed chunk
-        // that is not the last keeps its manifest so the next call can continue from next_offset.
-        if (!committed || replayComplete) {
+        // State is removed on failure, when the restore fails (its frames are deleted below) and
+        // once the last chunk is delivered. A committed and restored chunk that is not the last
+        // keeps its manifest so the next call can continue from next_offset.
+        if (!committed || replayComplete || restoreFailure != null) {
           // Without a directory the locator never matched this request, so it is not deleted.
           try { DeleteState(state ?? new ReplayState { ReplayId = request.ReplayDirectory == "" ? null : request.ReplayId, ReplayDirectory = request.ReplayDirectory }); }
           catch (Exception ex) { cleanupFailure = ex; }

@@ -441,17 +441,21 @@ namespace SybeTo
             }
 
             var geometries = new List<SegmentGeometry>();
+            // A profile with a spline or a malformed segment has no polygon to count depth against,
+            // so it leaves every contour of the sketch unsupported.
+            bool measured = true;
             foreach (var segment in Segments(target.Sketch))
             {
                 long identity = Identity(segment);
                 int type = segment.GetType();
-                if (!closedIdentities.Contains(identity) || segment.ConstructionGeometry || (type != SketchLine && type != SketchArc)) continue;
+                if (!closedIdentities.Contains(identity) || segment.ConstructionGeometry) continue;
+                if (type != SketchLine && type != SketchArc) { measured = false; continue; }
                 try
                 {
                     var points = SegmentPoints(segment);
                     geometries.Add(new SegmentGeometry { Segment = segment, Points = points, Endpoints = Endpoints(points) });
                 }
-                catch { /* Any malformed profile segment makes its containing profile unsupported. */ }
+                catch { measured = false; }
             }
 
             var remaining = new List<SegmentGeometry>(geometries);
@@ -484,8 +488,8 @@ namespace SybeTo
             }
 
             // A single plane basis is built from all contour points so that every contour is
-            // projected into the same 2D frame. If the points are not coplanar within 1e-7, every
-            // contour becomes unsupported.
+            // projected into the same 2D frame. If the points are not coplanar within 1e-7, or a
+            // profile could not be measured, every contour becomes unsupported.
             var allPoints = contours.Where(contour => contour.Supported).SelectMany(contour => contour.SpacePoints).ToList();
             if (allPoints.Count == 0) return contours;
             Point3 origin = allPoints[0], axisX = null;
@@ -500,7 +504,7 @@ namespace SybeTo
             }
             if (normal == null) return contours;
             var axisY = Unit(Cross(normal, axisX));
-            if (allPoints.Any(point => Math.Abs(Dot(Subtract(point, origin), normal)) > 1e-7))
+            if (!measured || allPoints.Any(point => Math.Abs(Dot(Subtract(point, origin), normal)) > 1e-7))
             {
                 foreach (var contour in contours) contour.Supported = false;
                 return contours;

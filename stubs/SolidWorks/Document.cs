@@ -111,7 +111,7 @@ namespace SolidWorks.StandIn {
         while (stack.Count > 0 && stack[stack.Count - 1].Key >= entry.Indent) stack.RemoveAt(stack.Count - 1);
         Feature parent = stack.Count == 0 ? null : stack[stack.Count - 1].Value;
         if (kind == "configuration" && entry.Tokens.Length > 1) { doc.configurations.Add(new Configuration { Name = entry.Tokens[1] }); continue; }
-        if (kind == "line" || kind == "arc" || kind == "circle") {
+        if (kind == "line" || kind == "arc" || kind == "circle" || kind == "spline") {
           if (parent == null || parent.Sketch == null) throw new FormatException("Line " + entry.Line + ": a segment belongs under a sketch.");
           parent.Sketch.Add(entry);
           continue;

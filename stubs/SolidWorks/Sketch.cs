@@ -1,4 +1,4 @@
-// Stand-in for SOLIDWORKS sketches, their line and arc segments, points and contours (see Document.cs for
+// Stand-in for SOLIDWORKS sketches, their line, arc and spline segments, points and contours (see Document.cs for
 // the text format). A deleted segment keeps its object, so undo brings back the same entity.
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,8 @@ namespace SolidWorks.StandIn {
         var center = new SketchPoint(entry.Number(1), entry.Number(2));
         var start = new SketchPoint(center.X + radius, center.Y);
         segment = new Arc { Center = center, Start = start, End = start, Circle = true };
-      } else segment = new Arc { Center = new SketchPoint(entry.Number(1), entry.Number(2)), Start = new SketchPoint(entry.Number(3), entry.Number(4)),
+      } else if (kind == "spline") segment = new Spline { Start = new SketchPoint(entry.Number(1), entry.Number(2)), End = new SketchPoint(entry.Number(3), entry.Number(4)) };
+      else segment = new Arc { Center = new SketchPoint(entry.Number(1), entry.Number(2)), Start = new SketchPoint(entry.Number(3), entry.Number(4)),
         End = new SketchPoint(entry.Number(5), entry.Number(6)) };
       segment.Sketch = this; segment.Number = All.Count + 1; segment.Construction = entry.Has("construction");
       All.Add(segment);
@@ -75,8 +76,8 @@ namespace SolidWorks.StandIn {
     internal SketchPoint Start, End;
 
     public bool ConstructionGeometry { get { return Construction; } }
-    /// <summary>0 line, 1 arc.</summary>
-    int ISketchSegment.GetType() { return this is Line ? 0 : 1; }
+    /// <summary>0 line, 1 arc, 3 spline.</summary>
+    int ISketchSegment.GetType() { return this is Line ? 0 : this is Arc ? 1 : 3; }
     public object GetID() { return new[] { Sketch.Feature.Id, Number }; }
     public ISketch GetSketch() { return Sketch; }
     public abstract double GetLength();
@@ -92,6 +93,11 @@ namespace SolidWorks.StandIn {
   }
 
   sealed class Line : Segment, ISketchLine {
+    public override double GetLength() { return Math.Sqrt((End.X - Start.X) * (End.X - Start.X) + (End.Y - Start.Y) * (End.Y - Start.Y)); }
+  }
+
+  /// <summary>A spline known by its two ends only; its length is the chord's.</summary>
+  sealed class Spline : Segment {
     public override double GetLength() { return Math.Sqrt((End.X - Start.X) * (End.X - Start.X) + (End.Y - Start.Y) * (End.Y - Start.Y)); }
   }
 
