@@ -92,11 +92,11 @@ internal static class BackgroundLauncherTests {
             DateTime deadline = DateTime.UtcNow.AddSeconds(12);
             string[] ids = null;
             // Polls until both PIDs are written, the wrapper exits or 12 seconds pass; a partly
-            // written file with fewer than two lines keeps polling.
+            // written file with fewer than two lines, or one still open for writing, keeps polling.
             while (DateTime.UtcNow < deadline && !wrapper.HasExited) {
                 if (File.Exists(evidence)) {
-                    ids = File.ReadAllLines(evidence);
-                    if (ids.Length == 2) break;
+                    try { ids = File.ReadAllLines(evidence); } catch (IOException) { }
+                    if (ids != null && ids.Length == 2) break;
                 }
                 Thread.Sleep(50);
             }
