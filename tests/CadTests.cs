@@ -106,7 +106,8 @@ feature MateGroup Mates
 
     CadApartment Lane(int timeoutMs = 60000, int graceMs = 2000)
     {
-        var lane = new CadApartment(() => new CadSession(settings, () => new Archive(Path.Combine(root, "frames"))), timeoutMs, graceMs, 100);
+        // Sampled once a second, as in the bridge: under Mono a disposed lane's thread samples on (README).
+        var lane = new CadApartment(() => new CadSession(settings, () => new Archive(Path.Combine(root, "frames"))), timeoutMs, graceMs, 1000);
         owned.Add(lane);
         for (int i = 0; i < 400 && !lane.Connected; i++) Thread.Sleep(50);
         Assert.True(lane.Connected, "not connected: " + lane.LastError);
