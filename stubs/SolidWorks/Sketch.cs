@@ -81,6 +81,8 @@ namespace SolidWorks.StandIn {
     public object GetID() { return new[] { Sketch.Feature.Id, Number }; }
     public ISketch GetSketch() { return Sketch; }
     public abstract double GetLength();
+    /// <summary>The straight distance from start to end.</summary>
+    protected double Chord() { return Math.Sqrt((End.X - Start.X) * (End.X - Start.X) + (End.Y - Start.Y) * (End.Y - Start.Y)); }
     public bool Select4(bool append, object data) {
       if (Deleted) return false;
       List<object> selection = Sketch.Feature.Doc.Selection;
@@ -93,12 +95,12 @@ namespace SolidWorks.StandIn {
   }
 
   sealed class Line : Segment, ISketchLine {
-    public override double GetLength() { return Math.Sqrt((End.X - Start.X) * (End.X - Start.X) + (End.Y - Start.Y) * (End.Y - Start.Y)); }
+    public override double GetLength() { return Chord(); }
   }
 
   /// <summary>A spline known by its two ends only; its length is the chord's.</summary>
   sealed class Spline : Segment {
-    public override double GetLength() { return Math.Sqrt((End.X - Start.X) * (End.X - Start.X) + (End.Y - Start.Y) * (End.Y - Start.Y)); }
+    public override double GetLength() { return Chord(); }
   }
 
   sealed class Arc : Segment, ISketchArc {
