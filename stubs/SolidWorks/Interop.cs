@@ -1,5 +1,5 @@
 // Stand-in for the SOLIDWORKS API interop assemblies (SolidWorks.Interop.sldworks and
-// SolidWorks.Interop.swconst): exactly the types, members and values that 005_SybeTo's FeatureReplay.cs
+// SolidWorks.Interop.swconst): exactly the types, members and values that SolidWorksBridge's FeatureReplay.cs
 // and SketchEditing.cs use, written from those callers. The stand-in application behind them is in
 // Application.cs. Enum values that the callers compare with literals (document types 1 and 2, no
 // feature error 0) keep those values; the others are this stand-in's own.
