@@ -134,8 +134,7 @@ static class BackgroundLauncher {
                 // this process dies. SILENT_BREAKAWAY_OK leaves processes the child starts outside
                 // the job.
                 limits.Basic.Flags = KillOnClose | SilentBreakaway;
-                uint extended = (uint)Marshal.SizeOf(typeof(ExtendedLimits));
-                if (!SetInformationJobObject(job, 9, ref limits, extended)) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                if (!SetInformationJobObject(job, 9, ref limits, (uint)Marshal.SizeOf(typeof(ExtendedLimits)))) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
                 CreateSuspended(start, 0);
                 // The child was created suspended, so it runs no code until it is in the job and
                 // cannot start anything outside it first.
