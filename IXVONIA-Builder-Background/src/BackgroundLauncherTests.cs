@@ -59,15 +59,15 @@ internal static class BackgroundLauncherTests {
     private static void Ownership(string root, string host) {
         string ran = Path.Combine(root, "suspended.txt");
         File.WriteAllText(host, "[IO.File]::WriteAllText(" + PsLiteral(ran) + ",'ran'); exit 0");
-        int sid;
+        int pid;
         using (var worker = new BackgroundLauncher.OwnedWorker(BackgroundLauncher.Plan(new[] { "--host", root }))) {
-            sid = worker.ProcessId;
+            pid = worker.ProcessId;
             // The pause gives an accidentally resumed worker time to write the marker file before
             // the check.
             Thread.Sleep(100);
-            Check(Running(sid) && !File.Exists(ran), "The worker remains suspended until its ownership job is assigned");
+            Check(Running(pid) && !File.Exists(ran), "The worker remains suspended until its ownership job is assigned");
         }
-        Check(!Running(sid) && !File.Exists(ran), "Disposing an unresumed worker terminates it without executing the script");
+        Check(!Running(pid) && !File.Exists(ran), "Disposing an unresumed worker terminates it without executing the script");
 
         string evidence = Path.Combine(root, "ownership-pids.txt");
         // The fixture script starts a long sleeping child, then writes its own PID and the child's
