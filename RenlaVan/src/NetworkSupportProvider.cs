@@ -7,7 +7,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 
-#region Sidecar support contracts
+#region Network support provider
 
 internal interface INetworkSupportProvider
 {
