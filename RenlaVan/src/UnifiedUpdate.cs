@@ -182,8 +182,7 @@ internal sealed class UnifiedUpdate : System.IDisposable
         // Besides the hash check, the launcher must carry this exact file name, compared ignoring
         // case.
         if (!string.Equals(System.IO.Path.GetFileName(launcher), "IXVONIA-Builder-Background.exe", System.StringComparison.OrdinalIgnoreCase)) throw new System.IO.IOException("The background update launcher is invalid");
-        var info = new System.Diagnostics.ProcessStartInfo(launcher, "--update " + Quote(script) + " " + Quote(request) + " " + Quote(name)) { WorkingDirectory = data, UseShellExecute = false, CreateNoWindow = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden };
-        return info;
+        return new System.Diagnostics.ProcessStartInfo(launcher, "--update " + Quote(script) + " " + Quote(request) + " " + Quote(name)) { WorkingDirectory = data, UseShellExecute = false, CreateNoWindow = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden };
     }
     private static void Schedule(System.Collections.Generic.Dictionary<string, object> config, string script, string request, string operation, string data)
     {
