@@ -1076,8 +1076,8 @@ class HostTests
             }
             // Three refreshes plus the dispose yield exactly three recorded calls. The expected
             // flag values are checked in order.
-            if (powerCalls.Count != 3 || powerCalls[0] != unchecked((uint)0x80000001) ||
-                powerCalls[1] != unchecked((uint)0x80000003) || powerCalls[2] != unchecked((uint)0x80000000))
+            if (powerCalls.Count != 3 || powerCalls[0] != 0x80000001 ||
+                powerCalls[1] != 0x80000003 || powerCalls[2] != 0x80000000)
                 throw new Exception("Keep-awake lease did not hold system/display state or release cleanly");
             if (!UpdateRestartPlan.ShouldStart(true, false, "Ready") || !UpdateRestartPlan.ShouldStart(true, false, "Disabled") ||
                 UpdateRestartPlan.ShouldStart(false, false, "Ready") || UpdateRestartPlan.ShouldStart(true, true, "Ready") ||
