@@ -70,7 +70,7 @@ internal static class NetworkSupport {
         if (adapter.DiscoveryAddress == null || adapter.DiscoveryMask == null)
             throw new ArgumentException("Adapter has no connected private IPv4 subnet");
         DiscoveryPlan plan = DiscoveryPlanFor(adapter.DiscoveryAddress, adapter.DiscoveryMask);
-        var by = new Dictionary<string, NetworkDeviceRecord>(StringComparer.OrdinalIgnoreCase);
+        var byIp = new Dictionary<string, NetworkDeviceRecord>(StringComparer.OrdinalIgnoreCase);
         bool truncated = plan.Truncated;
         IList<NetworkDeviceRecord> neighbors = provider.GetNeighbors(adapter) ?? new List<NetworkDeviceRecord>();
         foreach (NetworkDeviceRecord n in neighbors) {
@@ -82,8 +82,8 @@ internal static class NetworkSupport {
                 continue;
             // The cap is checked before inserting, so the map holds at most 512 entries and
             // reaching the cap marks the result truncated.
-            if (by.Count >= MaxNeighbors) { truncated = true; break; }
-            by[n.Ip] = new NetworkDeviceRecord {
+            if (byIp.Count >= MaxNeighbors) { truncated = true; break; }
+            byIp[n.Ip] = new NetworkDeviceRecord {
                 Ip = n.Ip, Mac = n.Mac, Hostname = n.Hostname, State = "unknown", Source = "arp"
             };
         }
@@ -97,17 +97,17 @@ internal static class NetworkSupport {
                     target => DiscoverOne(provider, target, gate))).ConfigureAwait(false);
                 foreach (NetworkDeviceRecord d in replies.Where(value => value != null)) {
                     NetworkDeviceRecord existing;
-                    if (by.TryGetValue(d.Ip, out existing)) {
+                    if (byIp.TryGetValue(d.Ip, out existing)) {
                         // A host already found in the neighbour table keeps its MAC and hostname,
                         // and its source becomes "arp+ping".
                         existing.State = "reachable"; existing.Source = existing.Source + "+ping";
-                    } else if (by.Count < MaxNeighbors) {
-                        by[d.Ip] = d;
+                    } else if (byIp.Count < MaxNeighbors) {
+                        byIp[d.Ip] = d;
                     } else truncated = true;
                 }
             } finally { gate.Dispose(); }
         }
-        var devices = by.Values.OrderBy(value => IpNumber(IPAddress.Parse(value.Ip))).Select(value => new {
+        var devices = byIp.Values.OrderBy(value => IpNumber(IPAddress.Parse(value.Ip))).Select(value => new {
             ip = value.Ip, mac = value.Mac, hostname = value.Hostname,
             state = value.State, source = value.Source
         }).ToArray();
