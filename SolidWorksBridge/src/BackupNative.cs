@@ -53,7 +53,7 @@ namespace SybeTo {
 				if (find.IsInvalid) { int e = Marshal.GetLastWin32Error(); return e == 2 || e == 18 ? 0 : e; }
 				// For reparse points, FindFirstFile puts the reparse tag in the first reserved
 				// field; it is 0 for all other entries.
-				do { if (data.Name == "." || data.Name == "..") continue; uint tag = (data.Attributes & 0x400) != 0 ? data.Reserved0 : 0;
+				do { if (data.Name == "." || data.Name == "..") continue; uint tag = (data.Attributes & ReparsePoint) != 0 ? data.Reserved0 : 0;
 					items.Add(new Item { Name = data.Name, Attributes = data.Attributes, Tag = tag,
 						Size = ((long)data.SizeHigh << 32) | data.SizeLow,
 						Mtime = ((long)data.WriteHigh << 32) | data.WriteLow });
@@ -78,7 +78,7 @@ namespace SybeTo {
 		public static uint ReparseTag(string path) {
 			FindData data;
 			using (FindHandle find = FindFirstFileExW(Long(path), 1, out data, 0, IntPtr.Zero, 0))
-				return find.IsInvalid || (data.Attributes & 0x400) == 0 ? 0 : data.Reserved0;
+				return find.IsInvalid || (data.Attributes & ReparsePoint) == 0 ? 0 : data.Reserved0;
 		}
 
 		public static FileStream OpenRead(string path, out int error) {
