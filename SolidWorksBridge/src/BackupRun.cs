@@ -75,7 +75,7 @@ namespace SybeTo {
                 rootSet = new HashSet<string>(roots.Select(r => r.Path), StringComparer.OrdinalIgnoreCase);
                 // The read buffer is capped at 1 MB, so a large chunk size does not force one huge
                 // read.
-                slice = new byte[Math.Min(1048576, Plan.ChunkBytes)];     // read granularity only, never the size sent
+                slice = new byte[Math.Min(BackupChunker.SliceBytes, Plan.ChunkBytes)];     // read granularity only, never the size sent
                 chunk = new byte[Plan.ChunkBytes];
                 Open();
                 service.RunStarted(RunId, Reason);
