@@ -301,7 +301,7 @@ namespace SybeTo {
                     if (folder == root.Path || !Protect(folder)) complete = false;
                     continue;
                 }
-                bool inAppData = BackupRoots.Same(folder, root.Path);
+                bool atRootTop = BackupRoots.Same(folder, root.Path);
                 for (int i = buffer.Count - 1; i >= 0; i--) {
                     BackupNative.Item item = buffer[i];
                     string path = BackupRoots.Join(folder, item.Name);
@@ -314,7 +314,7 @@ namespace SybeTo {
                         else if (folderSkip.Length > 0) { Skip(path, folderSkip); if (!Protect(path)) complete = false; }
                         continue;
                     }
-                    if (inAppData && root.FoldersOnlyAtTop) continue;      // only folders are taken at the top of such a root
+                    if (atRootTop && root.FoldersOnlyAtTop) continue;      // only folders are taken at the top of such a root
                     string skip = BackupRules.File(scope, item.Name, item.Attributes, item.Tag, item.Size);
                     if (skip != null && skip.Length == 0) continue;        // an empty reason leaves the file out uncounted
                     filesScanned++;
@@ -450,8 +450,8 @@ namespace SybeTo {
                     }).ToArray();
                     Dictionary<string, object> result = RunCall("changes", new Dictionary<string, object> { { "entries", entries }, { "deleted", new object[0] } });
                     var byPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (object part0 in Items(result, "results")) {
-                        Dictionary<string, object> row = Json.Obj(part0);
+                    foreach (object item in Items(result, "results")) {
+                        Dictionary<string, object> row = Json.Obj(item);
                         byPath[Json.Str(row, "path")] = Json.Str(row, "status");
                     }
                     foreach (Candidate candidate in part) {
@@ -538,8 +538,8 @@ namespace SybeTo {
         FileVersion Read(Candidate candidate) {
             while (true) {
                 try {
-                    uint attr; long same, refetched;
-                    int readStatus = BackupNative.Attributes(candidate.Path, out attr, out same, out refetched);
+                    uint attr; long size, mtime;
+                    int readStatus = BackupNative.Attributes(candidate.Path, out attr, out size, out mtime);
                     if (BackupNative.Vanished(readStatus)) return null;
                     if (readStatus != 0) { Skip(candidate.Path, BackupNative.Reason(readStatus)); return null; }
                     if ((attr & BackupNative.Directory) != 0) return null;
@@ -549,7 +549,7 @@ namespace SybeTo {
                     // The size is checked before opening, from a fresh stat, because the scanned
                     // size may be stale. It is checked again on the open handle at the next size
                     // check.
-                    if (same > Plan.MaxFileBytes || BackupChunker.ChunkCount(same, Plan.ChunkBytes) > MaxChunksPerFile) {
+                    if (size > Plan.MaxFileBytes || BackupChunker.ChunkCount(size, Plan.ChunkBytes) > MaxChunksPerFile) {
                         Skip(candidate.Path, "too_large"); return null;
                     }
                     int status;
@@ -558,14 +558,14 @@ namespace SybeTo {
                             if (!BackupNative.Vanished(status)) Skip(candidate.Path, BackupNative.Reason(status));
                             return null;
                         }
-                        long first, firstMtime; uint identifier;
-                        BackupNative.Stat(stream, out first, out firstMtime, out identifier);
+                        long first, firstMtime; uint attributes;
+                        BackupNative.Stat(stream, out first, out firstMtime, out attributes);
                         if (first > Plan.MaxFileBytes || BackupChunker.ChunkCount(first, Plan.ChunkBytes) > MaxChunksPerFile) {
                             Skip(candidate.Path, "too_large"); return null;
                         }
                         FileVersion version = BackupChunker.Hash(stream, candidate.Path, first, firstMtime, Plan.ChunkBytes, slice, Poll);
                         long second, secondMtime;
-                        BackupNative.Stat(stream, out second, out secondMtime, out identifier);
+                        BackupNative.Stat(stream, out second, out secondMtime, out attributes);
                         // The file is re-stated after hashing. If the size or mtime moved, the
                         // chunk list may mix old and new content, so the file is skipped as
                         // locked.
