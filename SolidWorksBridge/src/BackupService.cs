@@ -52,7 +52,6 @@ public sealed class BackupService : IDisposable {
     string runId, runReason, startedUtc, currentPath, lastError;
     long filesScanned, filesPending, bytesPending, bytesUploaded;
     public readonly string Folder;
-    static Action<string, object> fh;
 
     // Knobs (tests replace roots, pacing, and URLs).
     public string ProfileFolder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
