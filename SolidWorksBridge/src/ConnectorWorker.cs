@@ -135,14 +135,14 @@ namespace SybeTo
                 var register = await Retry("POST", "/v1/agent/register", new { machine_name = Environment.MachineName, agent_version = "windows-bridge-1.12.7", capabilities }, polling.Token);
                 // Registration must name the expected machine and protocol 1; otherwise the run
                 // ends before any job is polled.
-                var registered = register; if (Json.Str(registered, "machine_id", "") != "solidworks-pc" || Json.Number(registered, "protocol", 0) != 1) { throw new InvalidDataException("Unexpected connector machine or protocol. No jobs were accepted."); }
+                if (Json.Str(register, "machine_id", "") != "solidworks-pc" || Json.Number(register, "protocol", 0) != 1) { throw new InvalidDataException("Unexpected connector machine or protocol. No jobs were accepted."); }
                 Connected = true; State = "Connected • waiting for jobs"; LastError = null; audit("connector-connected", new { machine_id = "solidworks-pc", protocol = 1 });
                 heartbeat = Heartbeat();
                 while (!stopping)
                 {
                     var response = await Retry("GET", "/v1/agent/poll?wait_seconds=25", null, polling.Token);
-                    var reply = response; LastPollUtc = DateTime.UtcNow.ToString("o");
-                    var _jv = reply.ContainsKey("job") ? reply["job"] : null; var job = Json.Obj(_jv);
+                    LastPollUtc = DateTime.UtcNow.ToString("o");
+                    var job = Json.Obj(response.ContainsKey("job") ? response["job"] : null);
                     // An empty poll reply means the long poll timed out with no job, so the loop
                     // polls again.
                     if (job.Count == 0) { continue; }
@@ -197,8 +197,7 @@ namespace SybeTo
                         try
                         {
                             await Task.Delay(renewalMs, renewalStop.Token);
-                            var response = await api.Request("POST", JobPath(id, "renew"), new { lease_token = lease }, renewalStop.Token);
-                            var reply = response;
+                            var reply = await api.Request("POST", JobPath(id, "renew"), new { lease_token = lease }, renewalStop.Token);
                             if (Json.Bool(reply, "cancel_requested", false)) { remoteCancelled = true; action.Cancel(); State = "Cancellation requested; waiting for handler to stop"; }
                         }
                         catch (OperationCanceledException)
@@ -233,7 +232,7 @@ namespace SybeTo
                             action.Token.ThrowIfCancellationRequested();
                             try { await api.Request("POST", JobPath(id, "events"), new { lease_token = lease, message = "Local handler starting", details = new { record.Kind } }, action.Token); }
                             catch (ConnectorError reportError) { if (reportError.Status == 401 || reportError.Status == 403 || reportError.Status == 409) { throw; } }
-                            catch (OperationCanceledException) { var cancelled = action.Token; cancelled.ThrowIfCancellationRequested(); }
+                            catch (OperationCanceledException) { action.Token.ThrowIfCancellationRequested(); }
                             catch (HttpRequestException) { }
                             record.Outcome = await execute(job, action.Token);
                             if (record.Outcome == null) { throw new InvalidOperationException("Handler returned no result."); }
@@ -269,8 +268,7 @@ namespace SybeTo
                                 // A stored Sha256 is the digest from a previous pass; a mismatch
                                 // means the file was edited since then.
                                 if (file.Sha256 != null && newDigest != file.Sha256) { throw new IOException("Output changed before upload; it was not sent."); }
-                                var response = await UploadRetained(file, newDigest, id, lease, action.Token);
-                                var reply = response;
+                                var reply = await UploadRetained(file, newDigest, id, lease, action.Token);
                                 if (Json.Str(reply, "sha256", "") != newDigest) { throw new IOException("Uploaded artifact checksum did not match the local output."); }
                                 // The ledger is saved after each file, so a crash part-way through
                                 // keeps the Ids already acknowledged.
@@ -302,8 +300,7 @@ namespace SybeTo
                     record.State = "needs-reconciliation"; ledger.Save(record);
                     // Any failure after execution is reported as needing reconciliation, because
                     // the server's view of the job is unknown.
-                    Exception publicError = error is NeedsReconciliation ? error : new NeedsReconciliation("Job output was retained, but acknowledgement/lease is unresolved. Review job " + id + " before resuming.");
-                    reconciliationError = publicError;
+                    reconciliationError = error is NeedsReconciliation ? error : new NeedsReconciliation("Job output was retained, but acknowledgement/lease is unresolved. Review job " + id + " before resuming.");
                 }
                 finally
                 {
