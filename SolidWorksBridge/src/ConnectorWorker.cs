@@ -244,7 +244,7 @@ namespace SybeTo
                         }
                         catch (Exception error)
                         {
-                            record.Outcome = new RemoteOutcome { Status = "failed", Error = error is ConnectorError ? error.Message : error.Message };
+                            record.Outcome = new RemoteOutcome { Status = "failed", Error = error.Message };
                         }
                         record.State = "executed"; ledger.Save(record);
                     }
