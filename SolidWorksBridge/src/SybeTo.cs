@@ -234,7 +234,7 @@ public sealed class BackupPlan
         // of 01:00 to 06:00 is kept.
         if (TryClock(Json.Str(window, "start", ""), out start) && TryClock(Json.Str(window, "end", ""), out end)) { plan.WindowStart = start; plan.WindowEnd = end; }
         plan.IdleMinutes = (int) Clamp(Number(value, "idle_minutes", 10), 0, 1440);
-        string now = Json.Str(value, "run_now_id", null); plan.RunNowId = String.IsNullOrEmpty(now) ? null : now;
+        string runNowId = Json.Str(value, "run_now_id", null); plan.RunNowId = String.IsNullOrEmpty(runNowId) ? null : runNowId;
         plan.ResyncId = Json.Str(value, "resync_id", "");
         // Clamped to the range 64 KiB to 64 MiB. For example, 1,000 becomes 65,536 and 1e9 becomes
         // 67,108,864.
