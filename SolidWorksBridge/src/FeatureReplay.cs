@@ -1049,8 +1049,8 @@ namespace SybeTo {
         IFeature feature = VideoFeature(doc, item);
         // A feature whose error is marked as a warning (the out flag) is accepted. Any other
         // rebuild error stops the recording.
-        bool retired; int errorCode = feature.GetErrorCode2(out retired);
-        if (errorCode != (int)swFeatureError_e.swFeatureErrorNone && !retired)
+        bool isWarning; int errorCode = feature.GetErrorCode2(out isWarning);
+        if (errorCode != (int)swFeatureError_e.swFeatureErrorNone && !isWarning)
           throw new InvalidOperationException("Replay feature has a rebuild error: " + item.Name + " (" + errorCode + ")");
         // Hide the profile sketches consumed by the feature.
         for (IFeature child = feature.GetFirstSubFeature() as IFeature; child != null; child = child.GetNextSubFeature() as IFeature)
