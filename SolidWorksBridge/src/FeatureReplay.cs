@@ -891,8 +891,8 @@ namespace SybeTo {
         // Exactly one visible change per 50-ms video tick.
         int tick = (int)(stopwatch.ElapsedMilliseconds / 50);
         if (tick != lastOrbitTick) {
-          var sldApp = new IntPtr(((IModelView)doc.ActiveView).GetViewHWndx64());
-          IntPtr main = GetAncestor(sldApp, 2);
+          var viewWindow = new IntPtr(((IModelView)doc.ActiveView).GetViewHWndx64());
+          IntPtr main = GetAncestor(viewWindow, 2);
           if (GetForegroundWindow() != main && !FocusWindow(main))
             throw new InvalidOperationException("Windows could not restore SolidWorks foreground control during recording.");
           // With orbit on, the view turns 0.004 per tick, which is about 0.08 over one second of
@@ -913,8 +913,8 @@ namespace SybeTo {
     /// </summary>
     static Rectangle VideoApplicationRegion(IModelDoc2 doc, out int monitor) {
       IModelView view = doc.ActiveView as IModelView;
-      IntPtr sldApp = new IntPtr(view.GetViewHWndx64());
-      IntPtr main = GetAncestor(sldApp, 2);
+      IntPtr viewWindow = new IntPtr(view.GetViewHWndx64());
+      IntPtr main = GetAncestor(viewWindow, 2);
       VideoRect rectangle; VideoPoint origin = new VideoPoint();
       if (!GetClientRect(main, out rectangle) || !ClientToScreen(main, ref origin)) throw new InvalidOperationException("SolidWorks recording window is unavailable.");
       var region = new Rectangle(origin.X, origin.Y, rectangle.Right - rectangle.Left, rectangle.Bottom - rectangle.Top);
