@@ -353,7 +353,7 @@ namespace SybeTo {
         if (activationError != 0 || Identity(sw.ActiveDoc) != Identity(open))
           throw new InvalidOperationException("SolidWorks could not activate the replay source for protected copying.");
 
-        PackAndGo options = ((IModelDocExtension)open.Extension).GetPackAndGo();
+        PackAndGo options = open.Extension.GetPackAndGo();
         options.IncludeDrawings = false;
         options.IncludeSimulationResults = false;
         options.IncludeSuppressed = true;
@@ -398,7 +398,7 @@ namespace SybeTo {
         if (sourceIndex < 0 || sourceIndex >= resultPaths.Length)
           throw new IOException("Protected replay did not include the source document.");
         cancel.ThrowIfCancellationRequested();
-        var statuses = ((IModelDocExtension)open.Extension).SavePackAndGo(options) as int[];
+        var statuses = open.Extension.SavePackAndGo(options) as int[];
         if (statuses == null || statuses.Any(status => status != 0)) throw new IOException("Pack and Go did not complete the protected replay copy.");
         string copy = Path.GetFullPath(resultPaths[sourceIndex]);
         if (!File.Exists(copy) || !Paths.IsWithin(copy, state.ReplayDirectory))
