@@ -1117,11 +1117,11 @@ namespace SybeTo {
       if (phase == "record" && request.Count > 20) throw new ArgumentException("Record at most twenty features per video chunk.");
       LocalVideoCapture capture = null;
       ReplayState state = null;
-      // Here "committed" means the prepared state should be deleted. It starts true so that any
+      // Here "discardState" means the prepared state should be deleted. It starts true so that any
       // exception removes the protected copy. Each successful phase clears it, and finish or
-      // cancel force deletion through retainsPreparedState.
-      bool committed = true;
-      bool retainsPreparedState = phase == "finish" || phase == "cancel";
+      // cancel force deletion through endsReplay.
+      bool discardState = true;
+      bool endsReplay = phase == "finish" || phase == "cancel";
       var working = sw.ActiveDoc as IModelDoc2;
       string workingIdentity = Identity(working);
       string previousWorkingDirectory = sw.GetCurrentWorkingDirectory();
@@ -1152,7 +1152,7 @@ namespace SybeTo {
           // off-screen or split across displays fail now rather than in the middle of a recording.
           ActivateVideo(sw, planned); int plannedMonitor; VideoViewport(planned, out plannedMonitor);
           Json.Atomic(ManifestPath(state.ReplayDirectory), state);
-          VerifySourceFiles(state); committed = false;
+          VerifySourceFiles(state); discardState = false;
           // The inventory hash covers each source path with its digest and the active
           // configuration, sorted case-insensitively so enumeration order does not change it. With
           // unsaved references open, the replay id is mixed in, so two such plans never hash
@@ -1164,7 +1164,7 @@ namespace SybeTo {
         }
         if (phase == "finish" || phase == "cancel") {
           if (phase == "finish" && state.NextOffset != state.Items.Count) throw new InvalidOperationException("The build video has not reached its final feature.");
-          VerifySourceFiles(state); committed = false;
+          VerifySourceFiles(state); discardState = false;
           return new { complete = state.NextOffset == state.Items.Count, canceled = phase == "cancel" };
         }
         string workingDirectory = Path.Combine(state.ReplayDirectory, "video-clips");
@@ -1222,10 +1222,10 @@ namespace SybeTo {
         if (open != null && open.GetType() == (int)swDocumentTypes_e.swDocPART) open.FeatureManager.EditRollback((int)swMoveRollbackBarTo_e.swMoveRollbackBarToEnd, "");
         // Capture is null only when the chunk is empty (a record at the final offset).
         object video = capture == null ? null : capture.Finish();
-        // The manifest is written before the source check. If the check throws, the committed flag
+        // The manifest is written before the source check. If the check throws, the discardState flag
         // stays true and the whole state is deleted anyway.
         state.NextOffset = chunkEnd; Json.Atomic(ManifestPath(state.ReplayDirectory), state);
-        VerifySourceFiles(state); committed = false;
+        VerifySourceFiles(state); discardState = false;
         return new { replay_id = state.ReplayId, total = state.Items.Count, next_offset = chunkEnd, complete = chunkEnd == state.Items.Count, steps = steps.ToArray(), video };
       } finally {
         try {
@@ -1249,7 +1249,7 @@ namespace SybeTo {
             } finally {
               // Runs last, after the window and documents are restored, so that the replay
               // documents are already closed when their folder is deleted.
-              if (committed || retainsPreparedState) DeleteState(state ?? new ReplayState { ReplayId = request.ReplayDirectory == "" ? null : request.ReplayId, ReplayDirectory = request.ReplayDirectory });
+              if (discardState || endsReplay) DeleteState(state ?? new ReplayState { ReplayId = request.ReplayDirectory == "" ? null : request.ReplayId, ReplayDirectory = request.ReplayDirectory });
             }
           }
         }
