@@ -373,7 +373,7 @@ public sealed class CadApartment : ICadSession, IDisposable {
         value["cad_lane_state"] = poisoned ? "unresponsive" : (busy || lease) ? "busy" : "healthy";
         value["command_in_progress"] = busy || lease;
         // A lease takes precedence and is reported with an "external:" prefix.
-        value["cad_command"] = (string)(lease ? "external:" + externalCommand : commandName);
+        value["cad_command"] = lease ? "external:" + externalCommand : commandName;
         var started = lease ? externalStartedUtc : commandStartedUtc;
         value["cad_command_started_utc"] = (busy || lease) ? started.ToString("o") : null;
         value["cad_command_elapsed_seconds"] = (busy || lease) ? (DateTime.UtcNow - started).TotalSeconds : 0d;
