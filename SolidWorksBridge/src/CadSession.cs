@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace SybeTo {
 /// <summary>
@@ -142,7 +143,8 @@ public sealed class CadSession : ICadSession {
             .FirstOrDefault(doc => string.Equals(doc.GetPathName(), path, StringComparison.OrdinalIgnoreCase));
         if (open != null) return open;
         int errors = 0, warnings = 0;
-        var opened = application.OpenDoc6(path, extension == ".sldprt" ? 1 : 2, 1 /*silent*/, "", ref errors, ref warnings);
+        var opened = application.OpenDoc6(path, extension == ".sldprt" ? (int)swDocumentTypes_e.swDocPART : (int)swDocumentTypes_e.swDocASSEMBLY,
+            (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings);
         if (opened == null) throw new IOException("SolidWorks could not open " + path + ". Error " + errors + ".");
         return opened;
     }
