@@ -131,10 +131,10 @@ namespace SybeTo
             if (matches.Count != 1) throw new ArgumentException(matches.Count == 0 ? "Sketch does not exist: " + name : "Sketch name is ambiguous: " + name);
             var target = matches[0];
             if (target.Sketch.Is3D()) throw new ArgumentException("3D sketches are not supported for exact contour editing.");
-            bool vbInvalid;
+            bool isWarning;
             // A sketch that already has a rebuild error or warning is rejected, so that later
             // error comparisons can attribute new errors to this edit.
-            if (target.Feature.GetErrorCode2(out vbInvalid) != 0)
+            if (target.Feature.GetErrorCode2(out isWarning) != 0)
                 throw new InvalidOperationException("Sketch has a SolidWorks rebuild error or warning and cannot be edited safely: " + name);
             return target;
         }
@@ -664,11 +664,11 @@ namespace SybeTo
             var errors = new Dictionary<int, string>();
             foreach (var feature in Features(doc, cancel))
             {
-                bool vbInvalid;
-                int code = feature.GetErrorCode2(out vbInvalid);
+                bool isWarning;
+                int code = feature.GetErrorCode2(out isWarning);
                 // Error state is keyed by feature ID as "code:flag", with "" for no error. Only
                 // new or changed non-empty entries count as introduced errors.
-                errors[feature.GetID()] = code == 0 ? "" : code + ":" + vbInvalid;
+                errors[feature.GetID()] = code == 0 ? "" : code + ":" + isWarning;
             }
             return errors;
         }
