@@ -907,8 +907,7 @@ namespace SybeTo
                 {
                     var segment = ResolveReference(doc, references[index]);
                     RequireOwner(segment, target);
-                    var freshState = State(doc, segment);
-                    freshStates.Add(freshState);
+                    freshStates.Add(State(doc, segment));
                 }
                 // This revalidation happens inside minimized background editing, immediately before destructive mutation.
                 RequireCompleteInnerContours(doc, target, freshStates.Select(state => state.Segment).ToList());
